@@ -47,7 +47,7 @@ public static class CloudExporter {
     public static bool Enabled {
         get { return true; }
     }
-    private static string JsonString(string value) {
+    internal static string JsonString(string value) {
         StringBuilder builder = new StringBuilder(TextTable.TextEntry64());
         foreach (char c in value) {
             if (c == '"' || c == '\\') {

@@ -35,6 +35,11 @@ namespace App.Reporting
             clock = now;
         }
 
+        public SyncOrchestrator()
+            : this(DefaultVerifier, DefaultProvisioner, CloudExporter.RunSync, LicenseLabels.ReadLicenseStatus, SystemClock)
+        {
+        }
+
         static Dictionary<string, object> DefaultVerifier(AgentConfig c)
         {
             Dictionary<string, object> r; string err;
