@@ -1,16 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
 namespace App.Reporting
 {
     /// <summary>
-    /// The licence status that the cloud last gave for an account. It is kept protected in the
-    /// data directory, one file per cloud URL, token and e-mail, so a status never carries over to
-    /// other credentials.
+    /// The licence status that the cloud last gave. It is kept protected in the data directory,
+    /// one file per cloud URL and token, so a status never carries over to other credentials.
     /// </summary>
     public static class LicenseLabels
     {
@@ -18,10 +16,7 @@ namespace App.Reporting
 
         internal static string StatusPath(AgentConfig config)
         {
-            byte[] hash;
-            using (SHA256 sha = SHA256.Create())
-                hash = sha.ComputeHash(Encoding.UTF8.GetBytes(string.Concat(config.CloudUrl, TextTable.TextEntry557(), config.CloudToken, TextTable.TextEntry557(), config.CustomerEmail)));
-            return Path.Combine(AgentConfig.GetDataDirectory(), "license-" + BitConverter.ToString(hash, 0, 8).Replace("-", "") + ".dat");
+            return CloudExporter.BuildArchivePath(config, Label, AgentConfig.GetDataDirectory());
         }
 
         /// <summary>The stored status key, or entry 851 when none is known.</summary>

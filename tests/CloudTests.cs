@@ -327,6 +327,42 @@ namespace App.Reporting.Tests
             }
         }
 
+        [Fact]
+        public void BackupJobIsIdleUntilEnabledThenTriesTheDatabase()
+        {
+            using (DataScope data = new DataScope())
+            using (CloudStand cloud = new CloudStand())
+            {
+                AgentConfig config = JobConfig(data, cloud);
+                List<string> log = new List<string>();
+                Assert.Equal(OptionKind.Idle, BackupManager.RunBackup(config, log.Add));
+                config.BackupEnabled = true;
+                Assert.Equal(OptionKind.Failed, BackupManager.RunBackup(config, log.Add));
+                Assert.StartsWith("Backup failed: PlatformNotSupportedException", Assert.Single(log));
+            }
+        }
+
+        [Fact]
+        public void UpdateCheckOffersANewerReleaseAndDownloadsItsInstaller()
+        {
+            using (DataScope data = new DataScope())
+            using (CloudStand cloud = new CloudStand())
+            {
+                data.SaveConfig(cloud.Url);
+                cloud.Reply("releases/latest", 200, "{\"version\":\"0.9\",\"bytes\":5}");
+                Assert.Null(UpdateService.FetchUpdateInfo());
+                cloud.Reply("releases/latest", 200, "{\"version\":\"99.1\",\"bytes\":5}");
+                UpdateInfo update = UpdateService.FetchUpdateInfo();
+                Assert.Equal("99.1", update.Version);
+                Assert.Equal(5, update.Bytes);
+                cloud.Reply("releases/download", 200, "MZ123");
+                Assert.Equal("MZ123", File.ReadAllText(UpdateService.InstallUpdate(update)));
+                Assert.Equal("{\"version\":\"99.1\"}", Body(Assert.Single(cloud.Requests("releases/download"))));
+                cloud.Reply("releases/download", 200, "MZ1234");
+                Assert.Throws<InvalidDataException>(() => UpdateService.InstallUpdate(update));
+            }
+        }
+
         // ---- console modes ----
 
         private static string[] RunAgent(string mode, out int exitCode)
