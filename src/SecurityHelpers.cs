@@ -53,9 +53,7 @@ namespace App.Reporting
 
         private static string[] QueuedFiles(string folder)
         {
-            string[] files = Directory.GetFiles(folder, TextTable.TextEntry464() + "*" + TextTable.TextEntry92());
-            Array.Sort(files, (left, right) => File.GetLastWriteTimeUtc(left).CompareTo(File.GetLastWriteTimeUtc(right)));
-            return files;
+            return Directory.GetFiles(folder, TextTable.TextEntry464() + "*" + TextTable.TextEntry92());
         }
 
         public static bool EnqueuePayload(string id, string payload, int maxFiles)
@@ -82,7 +80,9 @@ namespace App.Reporting
         public static int FlushQueue(string url, string token, Action<string> log)
         {
             int sent = 0;
-            foreach (string path in QueuedFiles(GetQueueFolder()))
+            string[] files = QueuedFiles(GetQueueFolder());
+            Array.Sort(files, (left, right) => File.GetLastWriteTimeUtc(left).CompareTo(File.GetLastWriteTimeUtc(right)));
+            foreach (string path in files)
             {
                 string payload, error;
                 try { payload = Encoding.UTF8.GetString(SecurityHelpers.Unprotect(File.ReadAllBytes(path), Label)); }
