@@ -595,7 +595,7 @@ namespace App.Reporting
             }
             setupAuthenticated = status.SqlVerified;
             cloudVerified = status.CloudVerified;
-            syncInProgress = SyncSupport.IsSyncComplete(status);
+            syncInProgress = status.State == TextTable.TextEntry836() || status.State == TextTable.TextEntry845();
             sqlTileValue.Text = setupAuthenticated
                 ? TextTable.TextEntry349()
                 : (status.State == TextTable.TextEntry294() && cloudVerified ? TextTable.TextEntry348() : TextTable.TextEntry345());

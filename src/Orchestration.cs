@@ -242,7 +242,7 @@ namespace App.Reporting
 
         public static bool IsSyncComplete(SyncStatus state)
         {
-            return state != null && (state.State == TextTable.TextEntry836() || state.State == TextTable.TextEntry845());
+            return state != null && state.State == TextTable.TextEntry852();
         }
 
         public static EventWaitHandle CreateWakeHandle(string name)

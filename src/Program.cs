@@ -70,13 +70,16 @@ internal static class Program {
             }
             File.Delete(files[0]);
 
+            SyncCheckpoint savedState = SyncCheckpoint.Load();
             SyncCheckpoint roundTripState = new SyncCheckpoint();
             roundTripState.LastSaleId = 9999L;
             roundTripState.LastProductItemId = 8888L;
             roundTripState.LastProductPriceId = 7777L;
-            // Save then Load must round-trip all three ids exactly.
+            // Save then Load must round-trip all three ids exactly; the saved checkpoint is put
+            // back before the result is checked.
             roundTripState.Save();
             SyncCheckpoint loadedState = SyncCheckpoint.Load();
+            savedState.Save();
             if (loadedState.LastSaleId != 9999L || loadedState.LastProductItemId != 8888L || loadedState.LastProductPriceId != 7777L) {
                 Console.WriteLine(TextTable.TextEntry468());
                 return 1;

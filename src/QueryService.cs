@@ -230,7 +230,7 @@ public static class QueryService {
 		if (!ApiClient.PostJson(TextTable.TextEntry1136(), cloud.CloudToken, poll, out response, out transport)) { return OptionKind.Unknown; }
 		Dictionary<string, object> command = response != null && response.ContainsKey(TextTable.TextEntry1028()) ? response[TextTable.TextEntry1028()] as Dictionary<string, object> : null;
 		// A reply with no command means nothing is pending and needs no completion post.
-		if (command == null) { return OptionKind.Busy; }
+		if (command == null) { return OptionKind.NothingPending; }
 		Dictionary<string, object> jam = new Dictionary<string, object>();
 		jam.Add(TextTable.TextEntry1040(), cloud.CustomerEmail);
 		jam.Add(TextTable.TextEntry928(), state(command, TextTable.TextEntry928()));

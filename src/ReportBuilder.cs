@@ -577,7 +577,7 @@ namespace App.Reporting {
             }
 
             // Hour is empty when the reader has fewer than 33 columns or the value is NULL.
-            // Otherwise it must parse as an integer from 0 to 23.
+            // Otherwise it must parse as an integer from 0 to 23, which is then kept in plain form.
             string hour = (has33 && !reader.IsDBNull(31))
                ? GetStringOrDefault(reader, 31) : TextTable.TextEntry4();
 
@@ -588,6 +588,7 @@ namespace App.Reporting {
                {
                   throw new ReportException(TextTable.TextEntry587());
                }
+               hour = iHour.ToString(CultureInfo.InvariantCulture);
             }
 
             if (has33)
@@ -775,7 +776,7 @@ namespace App.Reporting {
 
             for (int valCount = 0; valCount < 3; ++valCount)
             {
-               if (income[valCount] != decimal.Parse(Convert.ToString(rowList[valCount + 4]), CultureInfo.InvariantCulture))
+               if (income[valCount] != decimal.Parse(Convert.ToString(rowList[valCount + 4], CultureInfo.InvariantCulture), CultureInfo.InvariantCulture))
                {
                   throw new ReportException(TextTable.TextEntry594());
                }
@@ -791,7 +792,7 @@ namespace App.Reporting {
 
                for (int valCount = 0; valCount < 6; ++valCount)
                {
-                  if (returnAmount[valCount] != decimal.Parse(Convert.ToString(rowList[valCount + 2]), CultureInfo.InvariantCulture))
+                  if (returnAmount[valCount] != decimal.Parse(Convert.ToString(rowList[valCount + 2], CultureInfo.InvariantCulture), CultureInfo.InvariantCulture))
                   {
                      throw new ReportException(TextTable.TextEntry594());
                   }

@@ -681,8 +681,8 @@ namespace App.Reporting
             }
         }
         /// <summary>
-        /// Products are read in pages after LastProductId. This loop has no check on the SendBatch
-        /// result.
+        /// Products are read in pages after LastProductId. The cursor moves only after SendBatch
+        /// returns true.
         /// </summary>
         private static void ExportProducts(System.Data.SqlClient.SqlConnection connection, AgentConfig config, SyncCheckpoint checkpoint, int batchSize, System.Action<string> log)
         {
@@ -714,8 +714,8 @@ namespace App.Reporting
                                     json.Append(TextTable.TextEntry36());
                                 }
                                 // EscapeJson is applied to the text fields only. The cost value is
-                                // inserted as it comes from the reader.
-                                json.AppendFormat(TextTable.TextEntry193(), id, EscapeJson(reader[TextTable.TextEntry133()].ToString()), EscapeJson(reader[TextTable.TextEntry134()].ToString()), reader[TextTable.TextEntry135()]);
+                                // inserted as it comes from the reader, in the invariant culture.
+                                json.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, TextTable.TextEntry193(), id, EscapeJson(reader[TextTable.TextEntry133()].ToString()), EscapeJson(reader[TextTable.TextEntry134()].ToString()), reader[TextTable.TextEntry135()]);
                                 count++;
                             }
                         }
@@ -739,8 +739,11 @@ namespace App.Reporting
                         break;
                     }
                     lastBatch = (count < batchSize);
+                    if (!SendBatch(config, TextTable.TextEntry194(), json.ToString(), maxId.ToString(), lastBatch, log))
+                    {
+                        break;
+                    }
                     checkpoint.LastProductId = maxId;
-                    SendBatch(config, TextTable.TextEntry194(), json.ToString(), maxId.ToString(), lastBatch, log);
                 } while (!lastBatch);
             }
             catch (System.Exception ex)
@@ -781,7 +784,7 @@ namespace App.Reporting
                                 {
                                     json.Append(TextTable.TextEntry36());
                                 }
-                                json.AppendFormat(TextTable.TextEntry197(), id, reader[TextTable.TextEntry127()], reader[TextTable.TextEntry138()], reader[TextTable.TextEntry139()], reader[TextTable.TextEntry140()]);
+                                json.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, TextTable.TextEntry197(), id, reader[TextTable.TextEntry127()], reader[TextTable.TextEntry138()], reader[TextTable.TextEntry139()], reader[TextTable.TextEntry140()]);
                                 count++;
                             }
                         }
@@ -805,8 +808,11 @@ namespace App.Reporting
                         break;
                     }
                     lastBatch = (count < batchSize);
+                    if (!SendBatch(config, TextTable.TextEntry198(), json.ToString(), maxId.ToString(), lastBatch, log))
+                    {
+                        break;
+                    }
                     checkpoint.LastInventoryId = maxId;
-                    SendBatch(config, TextTable.TextEntry198(), json.ToString(), maxId.ToString(), lastBatch, log);
                 } while (!lastBatch);
             }
             catch (System.Exception ex)
@@ -849,7 +855,7 @@ namespace App.Reporting
                                 }
                                 // Only the value 1 counts as voided. Any other integer is written
                                 // as not voided, and a null value makes Convert.ToInt32 return 0.
-                                json.AppendFormat(TextTable.TextEntry201(), id, reader[TextTable.TextEntry127()], reader[TextTable.TextEntry155()], EscapeJson(reader[TextTable.TextEntry142()].ToString()), reader[TextTable.TextEntry156()], reader[TextTable.TextEntry157()], reader[TextTable.TextEntry158()], reader[TextTable.TextEntry159()], reader[TextTable.TextEntry160()], (System.Convert.ToInt32(reader[TextTable.TextEntry161()]) == 1) ? TextTable.TextEntry40() : TextTable.TextEntry39());
+                                json.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, TextTable.TextEntry201(), id, reader[TextTable.TextEntry127()], reader[TextTable.TextEntry155()], EscapeJson(reader[TextTable.TextEntry142()].ToString()), reader[TextTable.TextEntry156()], reader[TextTable.TextEntry157()], reader[TextTable.TextEntry158()], reader[TextTable.TextEntry159()], reader[TextTable.TextEntry160()], (System.Convert.ToInt32(reader[TextTable.TextEntry161()]) == 1) ? TextTable.TextEntry40() : TextTable.TextEntry39());
                                 count++;
                             }
                         }
@@ -873,8 +879,11 @@ namespace App.Reporting
                         break;
                     }
                     lastBatch = (count < batchSize);
+                    if (!SendBatch(config, TextTable.TextEntry202(), json.ToString(), maxId.ToString(), lastBatch, log))
+                    {
+                        break;
+                    }
                     checkpoint.LastSaleId = maxId;
-                    SendBatch(config, TextTable.TextEntry202(), json.ToString(), maxId.ToString(), lastBatch, log);
                 } while (!lastBatch);
             }
             catch (System.Exception ex)
@@ -915,7 +924,7 @@ namespace App.Reporting
                                 {
                                     json.Append(TextTable.TextEntry36());
                                 }
-                                json.AppendFormat(TextTable.TextEntry206(), id, reader[TextTable.TextEntry154()], reader[TextTable.TextEntry127()], reader[TextTable.TextEntry138()], reader[TextTable.TextEntry207()], reader[TextTable.TextEntry208()], reader[TextTable.TextEntry209()], reader[TextTable.TextEntry210()], (System.Convert.ToInt32(reader[TextTable.TextEntry211()]) == 1) ? TextTable.TextEntry40() : TextTable.TextEntry39());
+                                json.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, TextTable.TextEntry206(), id, reader[TextTable.TextEntry154()], reader[TextTable.TextEntry127()], reader[TextTable.TextEntry138()], reader[TextTable.TextEntry207()], reader[TextTable.TextEntry208()], reader[TextTable.TextEntry209()], reader[TextTable.TextEntry210()], (System.Convert.ToInt32(reader[TextTable.TextEntry211()]) == 1) ? TextTable.TextEntry40() : TextTable.TextEntry39());
                                 count++;
                             }
                         }
@@ -939,8 +948,11 @@ namespace App.Reporting
                         break;
                     }
                     lastBatch = (count < batchSize);
+                    if (!SendBatch(config, TextTable.TextEntry212(), json.ToString(), maxId.ToString(), lastBatch, log))
+                    {
+                        break;
+                    }
                     checkpoint.LastLineItemId = maxId;
-                    SendBatch(config, TextTable.TextEntry212(), json.ToString(), maxId.ToString(), lastBatch, log);
                 } while (!lastBatch);
             }
             catch (System.Exception ex)
@@ -1054,7 +1066,7 @@ namespace App.Reporting
                                 {
                                     json.Append(TextTable.TextEntry36());
                                 }
-                                json.AppendFormat(TextTable.TextEntry223(), id, reader[TextTable.TextEntry127()], EscapeJson(reader[TextTable.TextEntry142()].ToString()), reader[TextTable.TextEntry143()], reader[TextTable.TextEntry146()], reader[TextTable.TextEntry224()]);
+                                json.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, TextTable.TextEntry223(), id, reader[TextTable.TextEntry127()], EscapeJson(reader[TextTable.TextEntry142()].ToString()), reader[TextTable.TextEntry143()], reader[TextTable.TextEntry146()], reader[TextTable.TextEntry224()]);
                                 count++;
                             }
                         }
@@ -1078,8 +1090,11 @@ namespace App.Reporting
                         break;
                     }
                     lastBatch = (count < batchSize);
+                    if (!SendBatch(config, TextTable.TextEntry225(), json.ToString(), maxId.ToString(), lastBatch, log))
+                    {
+                        break;
+                    }
                     checkpoint.LastInvoiceId = maxId;
-                    SendBatch(config, TextTable.TextEntry225(), json.ToString(), maxId.ToString(), lastBatch, log);
                 } while (!lastBatch);
             }
             catch (System.Exception ex)

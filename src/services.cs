@@ -341,7 +341,7 @@ namespace App.Reporting
             // When this instance is running it wakes its own loop. Otherwise it tries to signal
             // another process through the named handle and logs when that signal fails.
             if (_running) { _wake.Set(); return true; }
-            bool localHealthy = SyncSupport.TrySignalWake(TextTable.TextEntry62());
+            bool localHealthy = SyncSupport.TrySignalWake(_mutexName);
             if (!localHealthy) Emit(TextTable.TextEntry288());
             return localHealthy;
         }

@@ -466,5 +466,21 @@ namespace App.Reporting.Tests
             ReportBuilder.ReportException error = Assert.Throws<ReportBuilder.ReportException>(() => ReportBuilder.BuildReportFile(Encoding.UTF8.GetBytes(report), rows.CreateDataReader()));
             Assert.Equal(message, error.Message);
         }
+
+        [Fact]
+        public void BuildReportFile_reads_fractional_report_values_alike_in_a_comma_decimal_culture()
+        {
+            DataTable rows = ReportRows();
+            foreach (DataRow row in rows.Rows) row[32] = 7.5m;
+            byte[] report = Encoding.UTF8.GetBytes("{\"textentry6\":[[\"R1\",\"2024010100\",1,0,10,4,6,7.5]]}");
+            CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            byte[] invariant = ReportBuilder.BuildReportFile(report, rows.CreateDataReader());
+            try
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Equal(invariant, ReportBuilder.BuildReportFile(report, rows.CreateDataReader()));
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+        }
     }
 }

@@ -1,4 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Web.Script.Serialization;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -85,6 +90,40 @@ namespace App.Reporting.Tests
                     Assert.Contains(controls.OfType<TextBox>(), box => box.ReadOnly && box.Text == "owner@example.com");
                     Assert.Equal(new[] { TextTable.TextEntry417() }, controls.OfType<CheckBox>().Where(box => box.Checked).Select(box => box.Text));
                     Assert.Equal(10m, controls.OfType<NumericUpDown>().Single().Value);
+                }
+            }
+        }
+
+        [Fact]
+        public void StatusTickShowsARunningSyncAsBusyAndAFinishedOneAsPickedUp()
+        {
+            using (DataScope data = new DataScope())
+            {
+                data.SaveConfig("https://localhost:1/");
+                using (MainForm form = new MainForm(AgentConfig.Load()))
+                {
+                    Func<string, FieldInfo> field = name => typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+                    Button syncNow = (Button)field("syncNowButton").GetValue(form);
+                    Action<string, DateTime> tick = (state, started) =>
+                    {
+                        File.WriteAllText(Path.Combine(AgentConfig.GetDataDirectory(), TextTable.TextEntry883()), new JavaScriptSerializer().Serialize(new SyncStatus
+                        {
+                            State = state, Message = "m", StartedAtUtc = started.ToString("o"),
+                            UpdatedAtUtc = DateTime.UtcNow.ToString("o"), ProcessId = Process.GetCurrentProcess().Id
+                        }));
+                        typeof(MainForm).GetMethod("RefreshStatus", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+                    };
+
+                    tick(TextTable.TextEntry845(), DateTime.UtcNow);
+                    Assert.False(syncNow.Enabled);
+                    tick(TextTable.TextEntry852(), DateTime.UtcNow);
+                    Assert.True(syncNow.Enabled);
+
+                    // A click 30 seconds ago, then a run that started before it but finished after it.
+                    field("registrationInProgress").SetValue(form, true);
+                    field("registrationStartedUtc").SetValue(form, DateTime.UtcNow.AddSeconds(-30));
+                    tick(TextTable.TextEntry852(), DateTime.UtcNow.AddMinutes(-2));
+                    Assert.Equal("m" + TextTable.TextEntry4(), ((Label)field("statusMessageLabel").GetValue(form)).Text);
                 }
             }
         }
