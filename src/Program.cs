@@ -24,15 +24,15 @@ internal static class Program {
     public static int RunSelfTest() {
         Console.WriteLine(TextTable.TextEntry454());
         try {
-            AgentConfig environment = new AgentConfig();
-            environment.SqlPassword = TextTable.TextEntry455();
-            environment.CloudToken = TextTable.TextEntry456();
-            environment.CloudUrl = TextTable.TextEntry5();
-            environment.CustomerEmail = TextTable.TextEntry457();
+            AgentConfig settings = new AgentConfig();
+            settings.SqlPassword = TextTable.TextEntry455();
+            settings.CloudToken = TextTable.TextEntry456();
+            settings.CloudUrl = TextTable.TextEntry5();
+            settings.CustomerEmail = TextTable.TextEntry457();
             // Flagged as registered so CanSyncToCloud accepts the fixed test settings without a
             // real account.
-            environment.AccountRegistered = true;
-            if (!environment.CanSyncToCloud()) {
+            settings.AccountRegistered = true;
+            if (!settings.CanSyncToCloud()) {
                 Console.WriteLine(TextTable.TextEntry458());
                 return 1;
             }
@@ -46,16 +46,16 @@ internal static class Program {
 
             string saleMarker = TextTable.TextEntry461() + Guid.NewGuid().ToString(TextTable.TextEntry61());
             string productMarker = TextTable.TextEntry462();
-            bool uploaded = PendingQueue.EnqueuePayload(saleMarker, productMarker, 1000);
-            if (!uploaded) {
+            bool queued = PendingQueue.EnqueuePayload(saleMarker, productMarker, 1000);
+            if (!queued) {
                 Console.WriteLine(TextTable.TextEntry463());
                 return 1;
             }
 
-            string deploymentDirectory = PendingQueue.GetQueueFolder();
+            string queueFolder = PendingQueue.GetQueueFolder();
             // The marker is unique per run, so the pattern finds only the file queued by this
             // test.
-            string[] files = Directory.GetFiles(deploymentDirectory, TextTable.TextEntry464() + saleMarker + TextTable.TextEntry92());
+            string[] files = Directory.GetFiles(queueFolder, TextTable.TextEntry464() + saleMarker + TextTable.TextEntry92());
             if (files.Length == 0) {
                 Console.WriteLine(TextTable.TextEntry465());
                 return 1;
@@ -141,9 +141,9 @@ internal static class Program {
             }
             if (mode == TextTable.TextEntry493() || mode == TextTable.TextEntry494()) {
                 Console.WriteLine(TextTable.TextEntry495());
-                AgentConfig rebindConfiguration = AgentConfig.Load();
-                SyncCheckpoint rebindState = SyncCheckpoint.Load();
-                SyncExporter.RunSync(rebindConfiguration, rebindState, AgentLog);
+                AgentConfig syncConfiguration = AgentConfig.Load();
+                SyncCheckpoint syncState = SyncCheckpoint.Load();
+                SyncExporter.RunSync(syncConfiguration, syncState, AgentLog);
                 Console.WriteLine(TextTable.TextEntry496());
                 return;
             }

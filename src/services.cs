@@ -236,7 +236,7 @@ namespace App.Reporting
         private readonly Func<AgentConfig> _loadSettings;
         private readonly SyncOrchestrator _orchestrator;
         private readonly Action<SyncStatus> _healthStore;
-        private readonly string _mutexName;
+        private readonly string _wakeEventName;
         private readonly Func<AgentConfig, Action<string>, OptionKind> _syncOnce;
         private int _idleSeconds;
         private string _lastSyncUtc;
@@ -252,12 +252,12 @@ namespace App.Reporting
             _inspectionTask = DatabaseInspector.SubmitDatabaseReport;
         }
 
-        public SyncWorker(AgentConfig settings, Action<string> ui, Func<AgentConfig> loadSettings, SyncOrchestrator orchestrator, Action<SyncStatus> healthStore, string mutexName)
-            : this(settings, ui, loadSettings, orchestrator, healthStore, mutexName, null)
+        public SyncWorker(AgentConfig settings, Action<string> ui, Func<AgentConfig> loadSettings, SyncOrchestrator orchestrator, Action<SyncStatus> healthStore, string wakeEventName)
+            : this(settings, ui, loadSettings, orchestrator, healthStore, wakeEventName, null)
         {
         }
 
-        public SyncWorker(AgentConfig settings, Action<string> ui, Func<AgentConfig> loadSettings, SyncOrchestrator orchestrator, Action<SyncStatus> healthStore, string mutexName, Action<AgentConfig, Action<string>> syncOnce)
+        public SyncWorker(AgentConfig settings, Action<string> ui, Func<AgentConfig> loadSettings, SyncOrchestrator orchestrator, Action<SyncStatus> healthStore, string wakeEventName, Action<AgentConfig, Action<string>> syncOnce)
         {
             _idleSeconds = 300;
             _settings = settings;
@@ -266,7 +266,7 @@ namespace App.Reporting
             _loadSettings = loadSettings;
             _orchestrator = orchestrator;
             _healthStore = healthStore;
-            _mutexName = mutexName;
+            _wakeEventName = wakeEventName;
             if (syncOnce != null)
             {
                 // The void delegate is adapted to the task signature and always reports Completed.
@@ -279,14 +279,13 @@ namespace App.Reporting
         public void Start()
         {
             if (_running) return;
-            _wake = SyncSupport.CreateWakeHandle(_mutexName);
+            _wake = SyncSupport.CreateWakeHandle(_wakeEventName);
             _running = true;
             if (_settings.EnableLocalServer)
             {
-                SyncWorker controller = this;
                 // A LocalPort of zero or below falls back to 3100.
                 int port = _settings.LocalPort > 0 ? _settings.LocalPort : 3100;
-                controller._server = new ReportServer(port, LocalSnapshot);
+                _server = new ReportServer(port, LocalSnapshot);
                 _server.Start();
             }
             _thread = new Thread(Loop);
@@ -341,9 +340,9 @@ namespace App.Reporting
             // When this instance is running it wakes its own loop. Otherwise it tries to signal
             // another process through the named handle and logs when that signal fails.
             if (_running) { _wake.Set(); return true; }
-            bool localHealthy = SyncSupport.TrySignalWake(_mutexName);
-            if (!localHealthy) Emit(TextTable.TextEntry288());
-            return localHealthy;
+            bool signalled = SyncSupport.TrySignalWake(_wakeEventName);
+            if (!signalled) Emit(TextTable.TextEntry288());
+            return signalled;
         }
 
         private void Loop()
@@ -429,7 +428,7 @@ namespace App.Reporting
 
     public class SyncWindowsService : ServiceBase
     {
-        private SyncWorker _controller;
+        private SyncWorker _worker;
 
         public SyncWindowsService()
         {
@@ -444,13 +443,13 @@ namespace App.Reporting
             // Settings are loaded once here for the server port and startup. The worker reloads
             // them before each sync.
             AgentConfig settings = AgentConfig.Load();
-            _controller = new SyncWorker(settings, WriteLog);
-            _controller.Start();
+            _worker = new SyncWorker(settings, WriteLog);
+            _worker.Start();
         }
 
         protected override void OnStop()
         {
-            if (_controller != null) _controller.Stop();
+            if (_worker != null) _worker.Stop();
         }
 
         private static void WriteLog(string message)
