@@ -790,7 +790,7 @@ namespace App.Reporting
             // The configuration is saved and then read back, so the test uses exactly what is on
             // disk, the same values the service would read.
             AgentConfig testConfig = AgentConfig.Load();
-            Log(TextTable.TextEntry363() + SyncExporter.ResolveSearchPath(testConfig.ServerInstance) +
+            Log(TextTable.TextEntry363() + SyncExporter.ResolveDataSource(testConfig.ServerInstance) +
                 TextTable.TextEntry364() + testConfig.DatabaseName + TextTable.TextEntry365());
             ThreadPool.QueueUserWorkItem(delegate
             {

@@ -14,9 +14,9 @@ namespace App.Reporting
         /// Resolves a server setting against the SQL Server instance names found in the local
         /// registry.
         /// </summary>
-        public static string ResolveSearchPath(string server)
+        public static string ResolveDataSource(string server)
         {
-            return ResolvePath(server, GetLocalInstanceNames());
+            return ResolveDataSource(server, GetLocalInstanceNames());
         }
         /// <summary>
         /// Collects instance value names from both the 64-bit and the 32-bit registry views,
@@ -73,7 +73,7 @@ namespace App.Reporting
         /// empty result, prefixed names are normalised, values that already look complete are
         /// returned as they are, and only a bare name that matches a known instance is rewritten.
         /// </summary>
-        public static string ResolvePath(string server, string[] knownInstances)
+        public static string ResolveDataSource(string server, string[] knownInstances)
         {
             if (string.IsNullOrEmpty(server))
             {
@@ -115,8 +115,7 @@ namespace App.Reporting
                 // them.
                 if (trimmed.Equals(instance, System.StringComparison.OrdinalIgnoreCase))
                 {
-                    string resolved = (trimmed.Equals(TextTable.TextEntry117(), System.StringComparison.OrdinalIgnoreCase)) ? TextTable.TextEntry112() : (TextTable.TextEntry107() + trimmed);
-                    return resolved;
+                    return (trimmed.Equals(TextTable.TextEntry117(), System.StringComparison.OrdinalIgnoreCase)) ? TextTable.TextEntry112() : (TextTable.TextEntry107() + trimmed);
                 }
             }
             return trimmed;
@@ -135,7 +134,7 @@ namespace App.Reporting
             System.Data.SqlClient.SqlConnectionStringBuilder builder = new System.Data.SqlClient.SqlConnectionStringBuilder();
             // The server value is resolved against the registry on every call, so an instance
             // installed later is picked up without restarting.
-            builder.DataSource = SyncExporter.ResolveSearchPath(config.ServerInstance);
+            builder.DataSource = SyncExporter.ResolveDataSource(config.ServerInstance);
             // A null database name becomes an empty catalog, leaving the choice of database to the
             // login's default.
             builder.InitialCatalog = ((config.DatabaseName ?? TextTable.TextEntry4()));
@@ -215,7 +214,7 @@ namespace App.Reporting
             {
                 // The resolved data source is shown, rather than the raw setting, so the user sees
                 // the name that was actually tried.
-                message = TextTable.TextEntry123() + SecurityHelpers.DescribeError(ex) + TextTable.TextEntry124() + SyncExporter.ResolveSearchPath(config.ServerInstance) + TextTable.TextEntry125();
+                message = TextTable.TextEntry123() + SecurityHelpers.DescribeError(ex) + TextTable.TextEntry124() + SyncExporter.ResolveDataSource(config.ServerInstance) + TextTable.TextEntry125();
                 return false;
             }
         }
@@ -256,14 +255,13 @@ namespace App.Reporting
                         {
                             while (shopReader.Read())
                             {
-                                System.Collections.Generic.List<Shop> shops = snapshot.Shops;
                                 Shop shop = new Shop();
                                 shop.Id = shopReader[TextTable.TextEntry127()].ToString();
                                 shop.Name = shopReader[TextTable.TextEntry128()].ToString();
                                 // A null or empty shop code is replaced by a fixed prefix plus the
                                 // shop id, so every shop has a non-empty code in the report.
                                 shop.Code = ((shopReader[TextTable.TextEntry129()] != System.DBNull.Value) && !string.IsNullOrEmpty(shopReader[TextTable.TextEntry129()].ToString())) ? shopReader[TextTable.TextEntry129()].ToString() : (TextTable.TextEntry130() + shopReader[TextTable.TextEntry127()]);
-                                shops.Add(shop);
+                                snapshot.Shops.Add(shop);
                             }
                         }
                     }
@@ -279,13 +277,12 @@ namespace App.Reporting
                         {
                             while (productReader.Read())
                             {
-                                System.Collections.Generic.List<Product> products = snapshot.Products;
                                 Product product = new Product();
                                 product.Id = productReader[TextTable.TextEntry132()].ToString();
                                 product.Code = productReader[TextTable.TextEntry133()].ToString();
                                 product.Name = productReader[TextTable.TextEntry134()].ToString();
                                 product.AvgCost = System.Convert.ToDouble(productReader[TextTable.TextEntry135()]);
-                                products.Add(product);
+                                snapshot.Products.Add(product);
                             }
                         }
                     }
@@ -301,14 +298,13 @@ namespace App.Reporting
                         {
                             while (inventoryReader.Read())
                             {
-                                System.Collections.Generic.List<InventoryItem> inventory = snapshot.Inventory;
                                 InventoryItem item = new InventoryItem();
                                 item.InventoryId = inventoryReader[TextTable.TextEntry137()].ToString();
                                 item.ShopId = inventoryReader[TextTable.TextEntry127()].ToString();
                                 item.ProductId = inventoryReader[TextTable.TextEntry138()].ToString();
                                 item.Quantity = System.Convert.ToDouble(inventoryReader[TextTable.TextEntry139()]);
                                 item.ClosingInv = System.Convert.ToDouble(inventoryReader[TextTable.TextEntry140()]);
-                                inventory.Add(item);
+                                snapshot.Inventory.Add(item);
                             }
                         }
                     }
@@ -324,14 +320,13 @@ namespace App.Reporting
                         {
                             while (receiptReader.Read())
                             {
-                                System.Collections.Generic.List<GoodsReceipt> receipts = snapshot.GRNRecords;
                                 GoodsReceipt receipt = new GoodsReceipt();
                                 receipt.RefNo = receiptReader[TextTable.TextEntry142()].ToString();
                                 receipt.Date = receiptReader[TextTable.TextEntry143()].ToString();
                                 receipt.ProductCode = TextTable.TextEntry144() + receiptReader[TextTable.TextEntry145()];
                                 receipt.Amount = System.Convert.ToDouble(receiptReader[TextTable.TextEntry146()]);
                                 receipt.ShopCode = TextTable.TextEntry147() + receiptReader[TextTable.TextEntry127()];
-                                receipts.Add(receipt);
+                                snapshot.GRNRecords.Add(receipt);
                             }
                         }
                     }
@@ -375,7 +370,6 @@ namespace App.Reporting
                         {
                             while (invoiceReader.Read())
                             {
-                                System.Collections.Generic.List<Invoice> invoices = snapshot.Invoices;
                                 Invoice invoice = new Invoice();
                                 invoice.SaleId = invoiceReader[TextTable.TextEntry154()].ToString();
                                 invoice.ShopId = invoiceReader[TextTable.TextEntry127()].ToString();
@@ -387,7 +381,7 @@ namespace App.Reporting
                                 invoice.CardPKR = System.Convert.ToDouble(invoiceReader[TextTable.TextEntry159()]);
                                 invoice.OnlinePKR = System.Convert.ToDouble(invoiceReader[TextTable.TextEntry160()]);
                                 invoice.IsVoided = (System.Convert.ToInt32(invoiceReader[TextTable.TextEntry161()]) == 1);
-                                invoices.Add(invoice);
+                                snapshot.Invoices.Add(invoice);
                             }
                         }
                     }
