@@ -25,7 +25,7 @@ public static class CloudExporter {
     public const int MaxCompressedBytes = 10000000;
     public static SyncSnapshot CurrentStatus = new SyncSnapshot();
     private static readonly byte[] ArchiveEntropy = SecurityHelpers.GetEntropy(TextTable.TextEntry576());
-    public static readonly string ShopQuery = TextTable.TextEntry577();
+    public static readonly string SalesQuery = TextTable.TextEntry577();
 
     public static string HttpErrorMessage(int statusCode) {
         switch (statusCode) {
@@ -85,9 +85,9 @@ public static class CloudExporter {
                     // Hard row limits stop an unexpectedly large result from building an unbounded
                     // payload in memory.
                     if (++shopRows > 10000) throw new InvalidOperationException(TextTable.TextEntry512());
-                    string id = JsonValue((IDataRecord)shopReader, 0);
-                    string name = JsonValue((IDataRecord)shopReader, 1);
-                    string code = JsonValue((IDataRecord)shopReader, 2);
+                    string id = JsonValue(shopReader, 0);
+                    string name = JsonValue(shopReader, 1);
+                    string code = JsonValue(shopReader, 2);
                     if (shopRows > 1) sw.Write(',');
                     sw.Write(TextTable.TextEntry497() + JsonString(id) + TextTable.TextEntry36() + JsonString(name) + TextTable.TextEntry36() + JsonString(code) + TextTable.TextEntry255());
                     counts.Shops.Add(new Shop { Id = id, Name = name, Code = code });
@@ -100,7 +100,7 @@ public static class CloudExporter {
                     sw.Write('[');
                     for (int i = 0; i < 8; i++) {
                         if (i > 0) sw.Write(',');
-                        string value = JsonValue((IDataRecord)saleReader, i);
+                        string value = JsonValue(saleReader, i);
                         sw.Write(i == 2 ? value : JsonString(value));
                     }
                     sw.Write(']');
@@ -119,7 +119,7 @@ public static class CloudExporter {
                 sw.Flush();
                 // Final ceiling check after the closing text, matching MaxOutputBytes; the per-row
                 // check above stops slightly lower so the trailer still fits.
-                if (ms.Length > 100000000L) throw new InvalidOperationException(TextTable.TextEntry517());
+                if (ms.Length > MaxOutputBytes) throw new InvalidOperationException(TextTable.TextEntry517());
                 counts.Connected = true;
                 counts.TotalNetSalesPKR = (double)net;
                 counts.TotalCashPKR = (double)cash;
@@ -140,7 +140,7 @@ public static class CloudExporter {
             // leaveOpen is true so the gzip stream can be disposed, flushing its final block,
             // while ms stays readable for the length check and ToArray.
             using (GZipStream gz = new GZipStream(ms, CompressionMode.Compress, true)) gz.Write(data, 0, data.Length);
-            if (ms.Length > 10000000L) throw new InvalidOperationException(TextTable.TextEntry519());
+            if (ms.Length > MaxCompressedBytes) throw new InvalidOperationException(TextTable.TextEntry519());
             return ms.ToArray();
         }
     }
@@ -241,7 +241,7 @@ public static class CloudExporter {
                         shops.Load(shopRows);
                     }
                 }
-                using (SqlCommand salesCommand = new SqlCommand(ShopQuery, connection, transaction)) {
+                using (SqlCommand salesCommand = new SqlCommand(SalesQuery, connection, transaction)) {
                     salesCommand.CommandTimeout = 120;
                     using (IDataReader shopReader = shops.CreateDataReader()) {
                         using (SqlDataReader salesReader = salesCommand.ExecuteReader()) {

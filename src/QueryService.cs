@@ -23,7 +23,7 @@ public static class QueryService {
 	public const int MaxScriptLength = 20000;
 	public const int MaxPayloadBytes = 8000000;
 
-	static string state(Dictionary<string, object> args, string key) {
+	static string GetValue(Dictionary<string, object> args, string key) {
 		object value;
 		return args != null && args.TryGetValue(key, out value) && value != null
 			? Convert.ToString(value, CultureInfo.InvariantCulture) : TextTable.TextEntry4();
@@ -78,7 +78,7 @@ public static class QueryService {
 	public static string DescribeBlockedKeyword(string query) {
 		// An empty query, or one longer than MaxScriptLength characters, is refused before it is
 		// scanned.
-		if (string.IsNullOrWhiteSpace(query) || query.Length > 20000) return TextTable.TextEntry1116();
+		if (string.IsNullOrWhiteSpace(query) || query.Length > MaxScriptLength) return TextTable.TextEntry1116();
 		// A query that cannot be tokenised is refused with the scanner's message rather than being
 		// run.
 		string scan; try { scan = StripComments(query); } catch (FormatException error) { return error.Message; }
@@ -89,7 +89,7 @@ public static class QueryService {
 	public static bool IsAcceptedStatus(string mode) { return mode == TextTable.TextEntry1119() || mode == TextTable.TextEntry344(); }
 
 	// Converts a cell value to its transport text, truncated to MaxValueLength characters.
-	static string transport(object value) {
+	static string ToTransportText(object value) {
 		if (value == null || value == DBNull.Value) return null;
 		string text;
 		if (value is byte[]) {
@@ -115,17 +115,17 @@ public static class QueryService {
 	public static Dictionary<string, object> ExecuteQueryJson(AgentConfig cloud, string query, int rowLimit) {
 		Stopwatch watch = Stopwatch.StartNew();
 		List<object> sets = new List<object>();
-		List<object> failures = new List<object>();
+		List<object> infoMessages = new List<object>();
 		int rows = 0; long bytes = 0; bool aborted = false;
 		JavaScriptSerializer serializer = new JavaScriptSerializer() { MaxJsonLength = 20000000 };
 		using (SqlConnection sql = new SqlConnection(SyncExporter.BuildConnectionString(cloud))) {
 			// The handler may run while rows are read, so the list is locked, and anything past
 			// MaxMessageCount is dropped rather than queued.
 			sql.InfoMessage += delegate(object s, SqlInfoMessageEventArgs e) {
-				lock (failures) {
-					if (failures.Count >= MaxMessageCount) return;
+				lock (infoMessages) {
+					if (infoMessages.Count >= MaxMessageCount) return;
 					string message = e.Message ?? TextTable.TextEntry4();
-					failures.Add(message.Length > MaxMessageLength ? message.Substring(0, MaxMessageLength) : message);
+					infoMessages.Add(message.Length > MaxMessageLength ? message.Substring(0, MaxMessageLength) : message);
 				}
 			};
 			sql.Open();
@@ -134,17 +134,17 @@ public static class QueryService {
 			using (SqlCommand cmd = new SqlCommand(TextTable.TextEntry1124(), sql)) cmd.ExecuteNonQuery();
 			using (SqlTransaction transaction = sql.BeginTransaction(IsolationLevel.ReadCommitted))
 			try {
-				using (SqlCommand armed = new SqlCommand(query, sql, transaction)) {
-					armed.CommandTimeout = 120;
+				using (SqlCommand queryCommand = new SqlCommand(query, sql, transaction)) {
+					queryCommand.CommandTimeout = 120;
 					// The reader is always disposed before the finally block rolls back, so the
 					// rollback never runs with an open reader on the connection.
-					using (SqlDataReader reader = armed.ExecuteReader()) {
+					using (SqlDataReader reader = queryCommand.ExecuteReader()) {
 						do {
 							if (reader.FieldCount == 0) continue;
 							// Going over the result-set or column cap cancels the command, so
 							// later result sets never run or get read and the reply holds only the
 							// sets gathered so far.
-							if (sets.Count >= MaxResultSets || reader.FieldCount > MaxFieldCount) { aborted = true; armed.Cancel(); break; }
+							if (sets.Count >= MaxResultSets || reader.FieldCount > MaxFieldCount) { aborted = true; queryCommand.Cancel(); break; }
 							List<object> columns = new List<object>();
 							for (int index = 0; index < reader.FieldCount; index++) {
 								string name = reader.GetName(index);
@@ -157,7 +157,7 @@ public static class QueryService {
 								// after 40.
 								if (rows >= rowLimit) { truncated = true; break; }
 								object[] row = new object[reader.FieldCount];
-								for (int index = 0; index < reader.FieldCount; index++) row[index] = transport(reader.GetValue(index));
+								for (int index = 0; index < reader.FieldCount; index++) row[index] = ToTransportText(reader.GetValue(index));
 								// Each row is counted at its serialized UTF-8 size plus one byte,
 								// so the running total roughly matches the JSON array that is
 								// posted back.
@@ -171,7 +171,7 @@ public static class QueryService {
 							// A truncated set is still added with its flag set before the command
 							// is cancelled, so the caller sees partial rows and not an empty
 							// result.
-							if (truncated) { aborted = true; armed.Cancel(); break; }
+							if (truncated) { aborted = true; queryCommand.Cancel(); break; }
 						} while (reader.NextResult());
 					}
 				}
@@ -185,10 +185,10 @@ public static class QueryService {
 		// The copy is taken under the same lock as the handler, so a late message cannot change
 		// the list while it is being copied.
 		try {
-			Monitor.Enter(failures, ref warnLocked);
-			warns = new List<object>(failures);
+			Monitor.Enter(infoMessages, ref warnLocked);
+			warns = new List<object>(infoMessages);
 		} finally {
-			if (warnLocked) Monitor.Exit(failures);
+			if (warnLocked) Monitor.Exit(infoMessages);
 		}
 		Dictionary<string, object> result = new Dictionary<string, object>();
 		result.Add(TextTable.TextEntry971(), DateTime.UtcNow.ToString(TextTable.TextEntry296()));
@@ -225,26 +225,24 @@ public static class QueryService {
 		polled.Add(TextTable.TextEntry1133(), cloud.AllowOwnerSql);
 		polled.Add(TextTable.TextEntry1134(), deploy_hash);
 		polled.Add(TextTable.TextEntry1135(), typeof(QueryService).Assembly.GetName().Version.ToString());
-		Dictionary<string, object> poll = polled;
-		Dictionary<string, object> response; string transport;
-		if (!ApiClient.PostJson(TextTable.TextEntry1136(), cloud.CloudToken, poll, out response, out transport)) { return OptionKind.Unknown; }
+		Dictionary<string, object> response; string postError;
+		if (!ApiClient.PostJson(TextTable.TextEntry1136(), cloud.CloudToken, polled, out response, out postError)) { return OptionKind.Unknown; }
 		Dictionary<string, object> command = response != null && response.ContainsKey(TextTable.TextEntry1028()) ? response[TextTable.TextEntry1028()] as Dictionary<string, object> : null;
 		// A reply with no command means nothing is pending and needs no completion post.
 		if (command == null) { return OptionKind.NothingPending; }
-		Dictionary<string, object> jam = new Dictionary<string, object>();
-		jam.Add(TextTable.TextEntry1040(), cloud.CustomerEmail);
-		jam.Add(TextTable.TextEntry928(), state(command, TextTable.TextEntry928()));
-		Dictionary<string, object> body = jam;
-		string id = state(command, TextTable.TextEntry1137());
+		Dictionary<string, object> body = new Dictionary<string, object>();
+		body.Add(TextTable.TextEntry1040(), cloud.CustomerEmail);
+		body.Add(TextTable.TextEntry928(), GetValue(command, TextTable.TextEntry928()));
+		string query = GetValue(command, TextTable.TextEntry1137());
 		if (!cloud.AllowOwnerSql) {
 			body[TextTable.TextEntry1031()] = TextTable.TextEntry1138();
-		} else if (!Guid.TryParse(state(command, TextTable.TextEntry926()), out _) || !Guid.TryParse(state(command, TextTable.TextEntry928()), out _) || !int.TryParse(state(command, TextTable.TextEntry1139()), NumberStyles.None, CultureInfo.InvariantCulture, out int limit) || limit < 1 || limit > MaxRowLimit) {
+		} else if (!Guid.TryParse(GetValue(command, TextTable.TextEntry926()), out _) || !Guid.TryParse(GetValue(command, TextTable.TextEntry928()), out _) || !int.TryParse(GetValue(command, TextTable.TextEntry1139()), NumberStyles.None, CultureInfo.InvariantCulture, out int limit) || limit < 1 || limit > MaxRowLimit) {
 			body[TextTable.TextEntry1031()] = TextTable.TextEntry1032();
 		} else {
-			string test = DescribeBlockedKeyword(id);
-			if (test != null) {
+			string refusal = DescribeBlockedKeyword(query);
+			if (refusal != null) {
 				body[TextTable.TextEntry1031()] = TextTable.TextEntry1140();
-				body[TextTable.TextEntry1141()] = test;
+				body[TextTable.TextEntry1141()] = refusal;
 			} else {
 				// The licence status is read again for each query and kept, so the next poll sends
 				// the most recent value.
@@ -254,7 +252,7 @@ public static class QueryService {
 					body[TextTable.TextEntry1141()] = TextTable.TextEntry1143() + deploy_hash + TextTable.TextEntry1144();
 				} else {
 					try {
-						body[TextTable.TextEntry1033()] = ExecuteQueryJson(cloud, id, limit);
+						body[TextTable.TextEntry1033()] = ExecuteQueryJson(cloud, query, limit);
 						notify(TextTable.TextEntry1145());
 					} catch (SqlException error) {
 						// Error numbers -2 and 1222 are mapped to their own status, apart from
@@ -273,7 +271,7 @@ public static class QueryService {
 		Dictionary<string, object> completed;
 		// The outcome is posted on every path that reached this point, so a refused or failed
 		// command still gets a completion.
-		if (!ApiClient.PostJson(TextTable.TextEntry1147() + state(command, TextTable.TextEntry926()) + TextTable.TextEntry1041(), cloud.CloudToken, body, out completed, out transport)) { return OptionKind.Unknown; }
+		if (!ApiClient.PostJson(TextTable.TextEntry1147() + GetValue(command, TextTable.TextEntry926()) + TextTable.TextEntry1041(), cloud.CloudToken, body, out completed, out postError)) { return OptionKind.Unknown; }
 		return OptionKind.Completed;
 	}
 	static readonly Regex verb = new Regex(TextTable.TextEntry1148(), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);

@@ -194,13 +194,13 @@ namespace App.Reporting {
         /// "AB". The text is trimmed, and text with no separator comes back whole. Null text
         /// throws.
         /// </summary>
-        public static string ExtractPrefix(string text) { string value = text; char[] separators = value.IndexOfAny(new[] { '/', '\\' }) < 0 ? new[] { '-', '‐', '‑', '–', '—' } : new[] { '/', '\\' }; return text.Split(separators)[0].Trim(); }
+        public static string ExtractPrefix(string text) { char[] separators = text.IndexOfAny(new[] { '/', '\\' }) < 0 ? new[] { '-', '‐', '‑', '–', '—' } : new[] { '/', '\\' }; return text.Split(separators)[0].Trim(); }
 
         /// <summary>
         /// Builds one row per code, starting with a null date and status TextEntry622, and keeps
         /// the latest valid date for each prefix. A date after the moment's day, or before 1900,
-        /// clears the date and sets TextEntry625, and line 182 keeps that status for the rest of
-        /// the read. Duplicate codes throw from Dictionary.Add.
+        /// clears the date and sets TextEntry625, and the status check below keeps that status
+        /// for the rest of the read. Duplicate codes throw from Dictionary.Add.
         /// </summary>
         public static DataTable BuildLookupTable(string[] codes, IDataReader reader, DateTime moment) { DataTable table = new DataTable(); table.Columns.Add(TextTable.TextEntry676(), typeof(string)); table.Columns.Add(TextTable.TextEntry677(), typeof(string)); table.Columns.Add(TextTable.TextEntry678(), typeof(string)); Dictionary<string, DataRow> rowsByCode = new Dictionary<string, DataRow>(); foreach (string code in codes) { DataRow added = table.Rows.Add(code, DBNull.Value, TextTable.TextEntry622()); rowsByCode.Add(code, added); } {
             int count = 0;
@@ -356,8 +356,8 @@ namespace App.Reporting {
             using (MemoryStream buffer = new MemoryStream()) {
                 using (StreamWriter writer = new StreamWriter(buffer, new UTF8Encoding(false))) {
                     // The version is the highest section present: 8 for daily, items or records,
-                    // down to 2 when only the three base sections exist. The raw window at line
-                    // 397 depends on it.
+                    // down to 2 when only the three base sections exist. The raw window below
+                    // depends on it.
                     version = daily != null || items != null || records != null ? 8 : snapshot != null ? 7 : raw != null ? 6 : plain != null ? 5 : columns != null ? 4 : summary == null ? 2 : 3;
                     writer.Write(TextTable.TextEntry714() + version + TextTable.TextEntry715() + Json(moment.ToUniversalTime().ToString(TextTable.TextEntry716(), CultureInfo.InvariantCulture)) + TextTable.TextEntry717());
                     count = 0;
@@ -478,7 +478,7 @@ namespace App.Reporting {
                         writer.Write(TextTable.TextEntry516());
                     }
                     if (raw != null) {
-                        DateTime utcMoment = moment.ToUniversalTime(); DateTime localMoment = utcMoment.AddHours(5); windowEnd = localMoment.Date;
+                        windowEnd = moment.ToUniversalTime().AddHours(5).Date;
                         // The raw window ends on the shifted day. It starts 24 months back for
                         // version 7 and up, or 6 months back otherwise.
                         windowStart = windowEnd.AddMonths(version >= 7 ? -24 : -6).ToString(TextTable.TextEntry673(), CultureInfo.InvariantCulture);
@@ -501,7 +501,7 @@ namespace App.Reporting {
                         writer.Write(TextTable.TextEntry516());
                     }
                     if (snapshot != null) {
-                        DateTime snapshotMoment = moment.ToUniversalTime(); today = snapshotMoment.AddHours(5).ToString(TextTable.TextEntry673(), CultureInfo.InvariantCulture); earliest = today;
+                        today = moment.ToUniversalTime().AddHours(5).ToString(TextTable.TextEntry673(), CultureInfo.InvariantCulture); earliest = today;
                         writer.Write(TextTable.TextEntry737() + Json(today) + TextTable.TextEntry735());
                         count = 0;
                         while (snapshot.Read()) {
@@ -598,7 +598,7 @@ namespace App.Reporting {
                     writer.Write('}');
                     writer.Flush();
                     // Final size guard after closing braces; CheckSize only ran per row.
-                    if (buffer.Length > 100000000L) throw new InvalidOperationException(TextTable.TextEntry751());
+                    if (buffer.Length > CloudExporter.MaxOutputBytes) throw new InvalidOperationException(TextTable.TextEntry751());
                     return buffer.ToArray();
                 }
             }
