@@ -249,7 +249,7 @@ public static class CloudExporter {
                         }
                     }
                 }
-                string reportSql = ReportExporter.RewriteSection(ReportBuilder.DefaultLabel, connection, transaction, status);
+                string reportSql = ReportExporter.RewriteSection(ReportBuilder.ReportQuery, connection, transaction, status);
                 status(TextTable.TextEntry552());
                 using (SqlCommand reportCommand = new SqlCommand(reportSql, connection, transaction)) {
                     reportCommand.CommandTimeout = 120;

@@ -11,14 +11,14 @@ using App;
 namespace App.Reporting {
 
    public static class ReportBuilder {
-      public static readonly string DefaultLabel = TextTable.TextEntry602();
+      public static readonly string ReportQuery = TextTable.TextEntry602();
 
       /// <summary>
       /// For each of the nine value types, true means the type is compared against AlternateAmount
       /// and false means BaseAmount. This holds both in the bucket sums and in the pairwise row
       /// check.
       /// </summary>
-      private static readonly bool[] ToLocalCheck = new bool[9] {
+      private static readonly bool[] UsesAlternateAmount = new bool[9] {
          false, true, false, false, true, false, true, false, false
       };
 
@@ -97,7 +97,7 @@ namespace App.Reporting {
       /// A NULL is rejected rather than replaced with a default, so every numeric column read must
       /// be present.
       /// </summary>
-      private static decimal GetDecimalOrDefault(IDataRecord record, int index)
+      private static decimal GetRequiredDecimal(IDataRecord record, int index)
       {
          if (record.IsDBNull(index))
          {
@@ -152,37 +152,37 @@ namespace App.Reporting {
       /// Splits two amounts across the rows in proportion to their weights
       /// </summary>
       /// <param name="amount">the total of the weights</param>
-      /// <param name="nonZero">the weight of each row</param>
+      /// <param name="weights">the weight of each row</param>
       /// <returns>the two split amounts of each row</returns>
       public static decimal[][] AllocatePairs(
-         decimal amount, decimal outgo, decimal income, decimal[] nonZero)
+         decimal amount, decimal outgo, decimal income, decimal[] weights)
       {
          // maxIndex is the first row with the largest absolute weight. The ">" keeps ties on the
          // earliest row, and this row absorbs the rounding remainder.
          decimal sum = 0;
          int maxIndex = 0;
-         for (int i = 0; i < nonZero.Length; ++i)
+         for (int i = 0; i < weights.Length; ++i)
          {
-            sum += nonZero[i];
-            if (Math.Abs(nonZero[i]) > Math.Abs(nonZero[maxIndex])) maxIndex = i;
+            sum += weights[i];
+            if (Math.Abs(weights[i]) > Math.Abs(weights[maxIndex])) maxIndex = i;
          }
 
          // sum must be equal to amount and must not be all zero
-         if (sum != amount || nonZero.Length == 0 ||
+         if (sum != amount || weights.Length == 0 ||
             (amount == 0 && (outgo != 0 || income != 0)))
          {
             throw new ReportException(TextTable.TextEntry581());
          }
 
-         decimal[][] result = new decimal[nonZero.Length][];
+         decimal[][] result = new decimal[weights.Length][];
          decimal sumOutgo = 0;
          decimal sumIncome = 0;
-         for (int i = 0; i < nonZero.Length; ++i)
+         for (int i = 0; i < weights.Length; ++i)
          {
             // Example: amount 3, weights [1,1,1], outgo 10. Each row gets 3.3333, which adds up to
             // 9.9999, and the 0.0001 left over goes to row 0. The result columns then add up
             // exactly to outgo and income.
-            decimal ratio = (amount == 0 ? 0 : nonZero[i] / amount);
+            decimal ratio = (amount == 0 ? 0 : weights[i] / amount);
             result[i] = new decimal[2] {
                Math.Round(outgo * ratio, 4, MidpointRounding.AwayFromZero),
                Math.Round(income * ratio, 4, MidpointRounding.AwayFromZero),
@@ -195,11 +195,11 @@ namespace App.Reporting {
          return result;
       }
 
-      // ignore toLocal
+      // without allowHalf
       public static decimal[] AllocateAmounts(
-         decimal amount, decimal outgo, decimal[] income, decimal[] nonZero)
+         decimal amount, decimal outgo, decimal[] baseValues, decimal[] weights)
       {
-         return AllocateAmounts(amount, outgo, income, nonZero, false);
+         return AllocateAmounts(amount, outgo, baseValues, weights, false);
       }
 
       /// <summary>
@@ -213,29 +213,29 @@ namespace App.Reporting {
       }
 
       private static decimal[] AllocateAmounts(
-         decimal amount, decimal outgo, decimal[] income, decimal[] nonZero, bool toLocal)
+         decimal amount, decimal outgo, decimal[] baseValues, decimal[] weights, bool allowHalf)
       {
          // Both arrays must be non-empty and the same length.
-         if (income.Length == 0 || income.Length != nonZero.Length)
+         if (baseValues.Length == 0 || baseValues.Length != weights.Length)
          {
             throw new ReportException(TextTable.TextEntry582());
          }
 
-         decimal sumBlnc = 0;
-         decimal sumIncome = 0;
-         for (int i = 0; i < income.Length; ++i)
+         decimal sumBase = 0;
+         decimal sumWeights = 0;
+         for (int i = 0; i < baseValues.Length; ++i)
          {
-            sumBlnc += income[i];
-            sumIncome += nonZero[i];
+            sumBase += baseValues[i];
+            sumWeights += weights[i];
          }
 
          // The weights must add up to outgo, either exactly or after rounding to a whole number.
-         if (sumIncome != outgo && Math.Round(sumIncome, 0, MidpointRounding.AwayFromZero) != outgo)
+         if (sumWeights != outgo && Math.Round(sumWeights, 0, MidpointRounding.AwayFromZero) != outgo)
          {
             throw new ReportException(TextTable.TextEntry582());
          }
 
-         if (!IsEqualRound(sumBlnc + outgo, amount, toLocal))
+         if (!IsEqualRound(sumBase + outgo, amount, allowHalf))
          {
             throw new ReportException(TextTable.TextEntry583());
          }
@@ -243,13 +243,13 @@ namespace App.Reporting {
          // Each row gets its base value plus its weight scaled by rate = outgo / weight sum. With
          // all weights zero, rate is 1 and adds nothing. Example: weights [2,2], outgo 5 gives
          // rate 1.25, so each row gets +2.5.
-         decimal rate = (sumIncome == 0 ? 1 : outgo / sumIncome);
-         decimal[] result = new decimal[income.Length];
+         decimal rate = (sumWeights == 0 ? 1 : outgo / sumWeights);
+         decimal[] result = new decimal[baseValues.Length];
          decimal sum = 0;
          int maxIndex = 0;
          for (int i = 0; i < result.Length; ++i)
          {
-            result[i] = Math.Round(income[i] + nonZero[i] * rate,
+            result[i] = Math.Round(baseValues[i] + weights[i] * rate,
                4, MidpointRounding.AwayFromZero);
             if (Math.Abs(result[i]) > Math.Abs(result[maxIndex])) maxIndex = i;
             sum += result[i];
@@ -261,41 +261,41 @@ namespace App.Reporting {
       }
 
       /// <summary>
-      /// Splits sumOfBlnc in proportion to balance. When balance adds up to zero, it is only
-      /// allowed with sumOfBlnc zero, and balance comes back unchanged. Example: 10 over [1,2]
+      /// Splits total in proportion to weights. When the weights add up to zero, it is only
+      /// allowed with total zero, and the weights come back unchanged. Example: 10 over [1,2]
       /// gives 3.3333 and 6.6667.
       /// </summary>
-      public static decimal[] AllocateByWeight(decimal sumOfBlnc, decimal[] balance)
+      public static decimal[] AllocateByWeight(decimal total, decimal[] weights)
       {
          decimal sum = 0;
          int maxIndex = 0;
-         for (int i = 0; i < balance.Length; ++i)
+         for (int i = 0; i < weights.Length; ++i)
          {
-            sum += balance[i];
-            if (Math.Abs(balance[i]) > Math.Abs(balance[maxIndex])) maxIndex = i;
+            sum += weights[i];
+            if (Math.Abs(weights[i]) > Math.Abs(weights[maxIndex])) maxIndex = i;
          }
 
-         if (balance.Length == 0 || (sum == 0 && sumOfBlnc != 0))
+         if (weights.Length == 0 || (sum == 0 && total != 0))
          {
             throw new ReportException(TextTable.TextEntry584());
          }
 
-         decimal[] result = new decimal[balance.Length];
+         decimal[] result = new decimal[weights.Length];
          decimal distributed = 0;
          for (int i = 0; i < result.Length; ++i)
          {
-            result[i] = (sum == 0 ? balance[i] :
-               Math.Round(sumOfBlnc * (balance[i] / sum), 4, MidpointRounding.AwayFromZero));
+            result[i] = (sum == 0 ? weights[i] :
+               Math.Round(total * (weights[i] / sum), 4, MidpointRounding.AwayFromZero));
             distributed += result[i];
          }
-         result[maxIndex] += sumOfBlnc - distributed; // fix any rounding error
+         result[maxIndex] += total - distributed; // fix any rounding error
          return result;
       }
 
-      static void TryAdd(
+      static void AddToGroup(
          Dictionary<string, ReportGroup> dictLdg, string key,
          ReportRow importedRow, int index,
-         decimal outgo, decimal[] income)
+         decimal rowValue, decimal[] shares)
       {
          ReportGroup ldg;
          if (!dictLdg.TryGetValue(key, out ldg))
@@ -314,40 +314,40 @@ namespace App.Reporting {
             dictLdg.Add(key, ldg);
          }
 
-         decimal[] incomeID = ldg.Buckets[index];
-         // Bucket slots: 0 is the row amount chosen by ToLocalCheck, 1 is this type's row value,
-         // and 2–3 are the row's shares of endBlnc and bgn.
-         incomeID[0] += (ToLocalCheck[index] ? importedRow.AlternateAmount : importedRow.BaseAmount);
-         incomeID[1] += outgo;
-         incomeID[2] += income[0];
-         incomeID[3] += income[1];
+         decimal[] buckets = ldg.Buckets[index];
+         // Bucket slots: 0 is the row amount chosen by UsesAlternateAmount, 1 is this type's row
+         // value, and 2–3 are the row's shares of endBlnc and bgn.
+         buckets[0] += (UsesAlternateAmount[index] ? importedRow.AlternateAmount : importedRow.BaseAmount);
+         buckets[1] += rowValue;
+         buckets[2] += shares[0];
+         buckets[3] += shares[1];
       }
 
       static void AddImportedRow(
-         List<ReportRow> ImportedRow,
+         List<ReportRow> groupRows,
          decimal ac, decimal endBlnc, decimal bgn,
          decimal chcBgn, decimal sr, decimal endChc,
-         bool toLocal, bool[] balanceFlags, bool[,] incomeFlags,
+         bool hasSL, bool[] balanceFlags, bool[,] mismatchedPairs,
          Dictionary<string, ReportGroup> dictLdg,
-         Dictionary<string, ReportGroup> accountInfo)
+         Dictionary<string, ReportGroup> hourGroups)
       {
-         if (toLocal)
+         if (hasSL)
          {
-            decimal[] distAmounts = new decimal[ImportedRow.Count];
-            decimal[] nonZero = new decimal[ImportedRow.Count];
-            decimal[] extraBs = new decimal[ImportedRow.Count];
+            decimal[] distAmounts = new decimal[groupRows.Count];
+            decimal[] weights = new decimal[groupRows.Count];
+            decimal[] extraBs = new decimal[groupRows.Count];
             decimal sumThird = 0;
             decimal sumExtraB = 0;
             decimal sumExtraC = 0;
             decimal sumFifth = 0;
-            for (int i = 0; i < ImportedRow.Count; ++i)
+            for (int i = 0; i < groupRows.Count; ++i)
             {
-               sumThird += ImportedRow[i].Values[3];
-               sumFifth += ImportedRow[i].Values[5];
-               sumExtraB += ImportedRow[i].ExtraB;
-               nonZero[i] = ImportedRow[i].ExtraA;
-               extraBs[i] = ImportedRow[i].ExtraB;
-               sumExtraC += ImportedRow[i].ExtraC;
+               sumThird += groupRows[i].Values[3];
+               sumFifth += groupRows[i].Values[5];
+               sumExtraB += groupRows[i].ExtraB;
+               weights[i] = groupRows[i].ExtraA;
+               extraBs[i] = groupRows[i].ExtraB;
+               sumExtraC += groupRows[i].ExtraC;
             }
 
             // allowZero is true only in the pattern ac = 0, chcBgn = 0 and endChc = -1. Only then
@@ -358,31 +358,31 @@ namespace App.Reporting {
             // total plus chcBgn rounds to ac. The last option splits sr by the ExtraB weights.
             if (IsEqualRound(sumThird + chcBgn, ac, allowZero))
             {
-               for (int i = 0; i < ImportedRow.Count; ++i)
+               for (int i = 0; i < groupRows.Count; ++i)
                {
-                  distAmounts[i] = ImportedRow[i].Values[3];
+                  distAmounts[i] = groupRows[i].Values[3];
                }
             }
             else if (IsEqualRound(sumFifth + sumExtraC + chcBgn, ac, allowZero))
             {
-               for (int i = 0; i < ImportedRow.Count; ++i)
+               for (int i = 0; i < groupRows.Count; ++i)
                {
-                  distAmounts[i] = ImportedRow[i].Values[5] + ImportedRow[i].ExtraC;
+                  distAmounts[i] = groupRows[i].Values[5] + groupRows[i].ExtraC;
                }
             }
             else if (IsEqualRound(sumFifth + sumExtraB + chcBgn, ac, allowZero))
             {
-               for (int i = 0; i < ImportedRow.Count; ++i)
+               for (int i = 0; i < groupRows.Count; ++i)
                {
-                  distAmounts[i] = ImportedRow[i].Values[5] + extraBs[i];
+                  distAmounts[i] = groupRows[i].Values[5] + extraBs[i];
                }
             }
             else if (Math.Round(sumFifth + sr + chcBgn, 0, MidpointRounding.AwayFromZero) == ac)
             {
                decimal[] distExtraBs = AllocateByWeight(sr, extraBs);
-               for (int i = 0; i < ImportedRow.Count; ++i)
+               for (int i = 0; i < groupRows.Count; ++i)
                {
-                  distAmounts[i] = ImportedRow[i].Values[5] + distExtraBs[i];
+                  distAmounts[i] = groupRows[i].Values[5] + distExtraBs[i];
                }
             }
             else
@@ -392,10 +392,10 @@ namespace App.Reporting {
 
             // Type-0 values are replaced only after the source was chosen, because the balance
             // loop below reads them.
-            decimal[] distBlncs = AllocateAmounts(ac, chcBgn, distAmounts, nonZero, allowZero);
-            for (int i = 0; i < ImportedRow.Count; ++i)
+            decimal[] distBlncs = AllocateAmounts(ac, chcBgn, distAmounts, weights, allowZero);
+            for (int i = 0; i < groupRows.Count; ++i)
             {
-               ImportedRow[i].Values[0] = distBlncs[i];
+               groupRows[i].Values[0] = distBlncs[i];
             }
          }
 
@@ -403,12 +403,12 @@ namespace App.Reporting {
          {
             if (!balanceFlags[i]) continue;
 
-            decimal[] nonZero = new decimal[ImportedRow.Count];
+            decimal[] weights = new decimal[groupRows.Count];
             decimal sum = 0;
-            for (int j = 0; j < ImportedRow.Count; ++j)
+            for (int j = 0; j < groupRows.Count; ++j)
             {
-               nonZero[j] = ImportedRow[j].Values[i];
-               sum += nonZero[j];
+               weights[j] = groupRows[j].Values[i];
+               sum += weights[j];
             }
 
             // if the sum does not match, this type should be skipped
@@ -418,19 +418,19 @@ namespace App.Reporting {
             }
             else
             {
-               decimal[][] result = AllocatePairs(ac, endBlnc, bgn, nonZero);
-               for (int j = 0; j < ImportedRow.Count; ++j)
+               decimal[][] result = AllocatePairs(ac, endBlnc, bgn, weights);
+               for (int j = 0; j < groupRows.Count; ++j)
                {
-                  ReportRow row = ImportedRow[j];
+                  ReportRow row = groupRows[j];
                   // Each row is added twice: once to the group without hour and, when per-hour
                   // output is on, once to the group keyed with hour.
-                  TryAdd(dictLdg, MakeKey(row.Region, row.Period, row.Category, row.Subcategory),
-                     row, i, nonZero[j], result[j]);
-                  if (accountInfo != null)
+                  AddToGroup(dictLdg, MakeKey(row.Region, row.Period, row.Category, row.Subcategory),
+                     row, i, weights[j], result[j]);
+                  if (hourGroups != null)
                   {
-                     TryAdd(accountInfo, MakeKey(row.Region, row.Period, row.Hour,
+                     AddToGroup(hourGroups, MakeKey(row.Region, row.Period, row.Hour,
                         row.Category, row.Subcategory),
-                        row, i, nonZero[j], result[j]);
+                        row, i, weights[j], result[j]);
                   }
                }
             }
@@ -446,15 +446,15 @@ namespace App.Reporting {
             {
                if (!balanceFlags[j]) continue;
 
-               foreach (ReportRow row in ImportedRow)
+               foreach (ReportRow row in groupRows)
                {
                   if (row.Values[i] == row.Values[j]) // compare the balances
                   {
-                     if ((ToLocalCheck[i] ? row.AlternateAmount : row.BaseAmount) ==
-                        (ToLocalCheck[j] ? row.AlternateAmount : row.BaseAmount)) // compare the amounts
+                     if ((UsesAlternateAmount[i] ? row.AlternateAmount : row.BaseAmount) ==
+                        (UsesAlternateAmount[j] ? row.AlternateAmount : row.BaseAmount)) // compare the amounts
                         continue;
                   }
-                  incomeFlags[i, j] = true;
+                  mismatchedPairs[i, j] = true;
                }
             }
          }
@@ -477,7 +477,7 @@ namespace App.Reporting {
             new Dictionary<string, string[]>();
          Dictionary<string, ReportGroup> dictLdg =
             new Dictionary<string, ReportGroup>();
-         Dictionary<string, ReportGroup> accountInfo = // per hour
+         Dictionary<string, ReportGroup> hourGroups = // per hour
             (has33 ? new Dictionary<string, ReportGroup>() : null);
          Dictionary<string, decimal[]> mapImportLdg =
             new Dictionary<string, decimal[]>();
@@ -495,10 +495,10 @@ namespace App.Reporting {
          }
          
          // try to detect any breach of consistency between 2 balanceTypes
-         bool[,] balanceIncomeTwin = new bool[9, 9];
+         bool[,] mismatchedPairs = new bool[9, 9];
 
-         List<ReportRow> ImportedRow = new List<ReportRow>();
-         string currentIndex = TextTable.TextEntry4();
+         List<ReportRow> groupRows = new List<ReportRow>();
+         string currentGroupKey = TextTable.TextEntry4();
          decimal ac = 0;
          decimal endBlnc = 0;
          decimal bgn = 0;
@@ -508,69 +508,69 @@ namespace App.Reporting {
          decimal chc = 0;
          decimal inc = 0;
          decimal chcInc = 0;
-         int iRealRow = 0;
+         int groupCount = 0;
 
-         // Rows for one (index, sgcode) key must come one after another. If a key shows up again
-         // later, it starts a second group and iRealRow counts it twice, so the count check
+         // Rows for one (region, sgcode) key must come one after another. If a key shows up again
+         // later, it starts a second group and groupCount counts it twice, so the count check
          // against the report fails.
          while (reader.Read())
          {
-            string index = GetStringOrDefault(reader, 0);
-            string stcode = GetStringOrDefault(reader, 1);
+            string region = GetStringOrDefault(reader, 0);
+            string period = GetStringOrDefault(reader, 1);
             string sgcode = GetStringOrDefault(reader, 2);
-            string groupKey = MakeKey(index, sgcode);
+            string groupKey = MakeKey(region, sgcode);
 
             // Closes the previous group before this row's header values overwrite ac, endBlnc, bgn
             // and the other per-group totals.
-            if (groupKey != currentIndex && ImportedRow.Count > 0)
+            if (groupKey != currentGroupKey && groupRows.Count > 0)
             {
                // The column-23 values of all rows in a group must add up exactly to the group's
                // column-22 value.
                if (chcInc != inc) throw new ReportException(TextTable.TextEntry586());
 
-               AddImportedRow(ImportedRow,
+               AddImportedRow(groupRows,
                   ac, endBlnc, bgn, chcBgn, sr, endChc,
-                  hasSL, balanceFlags, balanceIncomeTwin, dictLdg, accountInfo);
+                  hasSL, balanceFlags, mismatchedPairs, dictLdg, hourGroups);
 
-               ImportedRow.Clear();
+               groupRows.Clear();
                chcInc = 0;
             }
 
-            if (groupKey != currentIndex)
+            if (groupKey != currentGroupKey)
             {
-               currentIndex = groupKey;
-               ++iRealRow;
+               currentGroupKey = groupKey;
+               ++groupCount;
                
-               ac = GetDecimalOrDefault(reader, 18);
-               endBlnc = GetDecimalOrDefault(reader, 19);
-               bgn = GetDecimalOrDefault(reader, 20);
-               inc = GetDecimalOrDefault(reader, 22);
+               ac = GetRequiredDecimal(reader, 18);
+               endBlnc = GetRequiredDecimal(reader, 19);
+               bgn = GetRequiredDecimal(reader, 20);
+               inc = GetRequiredDecimal(reader, 22);
                if (hasSL)
                {
-                  chcBgn = GetDecimalOrDefault(reader, 25);
-                  sr = GetDecimalOrDefault(reader, 27);
-                  endChc = GetDecimalOrDefault(reader, 30);
+                  chcBgn = GetRequiredDecimal(reader, 25);
+                  sr = GetRequiredDecimal(reader, 27);
+                  endChc = GetRequiredDecimal(reader, 30);
                }
             }
 
             // The group's header columns 18–20 (and 25, 27 and 30 below) must repeat unchanged on
             // every row of the group. Column 21 must be 1, column 24 must be 0, and the period
             // code must be exactly 10 characters.
-            if (index.Length == 0 || stcode.Length != 10 || sgcode.Length == 0 ||
-               GetDecimalOrDefault(reader, 21) != 1 ||
-               GetDecimalOrDefault(reader, 24) != 0 ||
-               GetDecimalOrDefault(reader, 18) != ac ||
-               GetDecimalOrDefault(reader, 19) != endBlnc ||
-               GetDecimalOrDefault(reader, 20) != bgn)
+            if (region.Length == 0 || period.Length != 10 || sgcode.Length == 0 ||
+               GetRequiredDecimal(reader, 21) != 1 ||
+               GetRequiredDecimal(reader, 24) != 0 ||
+               GetRequiredDecimal(reader, 18) != ac ||
+               GetRequiredDecimal(reader, 19) != endBlnc ||
+               GetRequiredDecimal(reader, 20) != bgn)
             {
                throw new ReportException(TextTable.TextEntry587());
             }
 
             if (hasSL)
             {
-               if (GetDecimalOrDefault(reader, 25) != chcBgn ||
-                  GetDecimalOrDefault(reader, 27) != sr ||
-                  GetDecimalOrDefault(reader, 30) != endChc)
+               if (GetRequiredDecimal(reader, 25) != chcBgn ||
+                  GetRequiredDecimal(reader, 27) != sr ||
+                  GetRequiredDecimal(reader, 30) != endChc)
                {
                   throw new ReportException(TextTable.TextEntry587());
                }
@@ -593,24 +593,24 @@ namespace App.Reporting {
 
             if (has33)
             {
-               decimal decChc = GetDecimalOrDefault(reader, 32);
-               if (ImportedRow.Count > 0)
+               decimal decChc = GetRequiredDecimal(reader, 32);
+               if (groupRows.Count > 0)
                {
                   // With 33 columns, all rows of a group must share the first row's hour, period
                   // and column-32 value.
-                  if (ImportedRow[0].Hour != hour ||
-                     ImportedRow[0].Period != stcode ||
+                  if (groupRows[0].Hour != hour ||
+                     groupRows[0].Period != period ||
                      chc != decChc)
                   {
                      throw new ReportException(TextTable.TextEntry587());
                   }
                }
-               // Adds each group once to its (index, period, hour) detail. Slot 0 counts groups
+               // Adds each group once to its (region, period, hour) detail. Slot 0 counts groups
                // and slots 1–5 add up the group header totals.
-               if (ImportedRow.Count == 0)
+               if (groupRows.Count == 0)
                {
                   chc = decChc;
-                  string detailKey = MakeKey(index, stcode, hour);
+                  string detailKey = MakeKey(region, period, hour);
                   decimal[] importedLdg;
                   if (!mapImportLdg.TryGetValue(detailKey, out importedLdg))
                   {
@@ -629,64 +629,64 @@ namespace App.Reporting {
                }
             }
 
-            chcInc += GetDecimalOrDefault(reader, 23);
+            chcInc += GetRequiredDecimal(reader, 23);
 
-            string rowType = GetStringOrDefault(reader, 3);
-            string description = rowType + TextTable.TextEntry557() + GetStringOrDefault(reader, 5);
+            string category = GetStringOrDefault(reader, 3);
+            string subcategory = category + TextTable.TextEntry557() + GetStringOrDefault(reader, 5);
             string code = GetStringOrDefault(reader, 4);
             string dlDescription = GetStringOrDefault(reader, 6);
 
             // collect description
-            SetDescription(mapAccDesc, rowType, new string[2] {
-               rowType,
+            SetDescription(mapAccDesc, category, new string[2] {
+               category,
                code.Length > 0 ? code :
-                  (rowType == TextTable.TextEntry588())
-                  ? TextTable.TextEntry590() : TextTable.TextEntry589() + rowType
+                  (category == TextTable.TextEntry588())
+                  ? TextTable.TextEntry590() : TextTable.TextEntry589() + category
             });
 
-            SetDescription(mapSLDesc, description, new string[3] { description, 
+            SetDescription(mapSLDesc, subcategory, new string[3] { subcategory, 
                dlDescription.Length > 0 ? dlDescription :
                   (GetStringOrDefault(reader, 5) == TextTable.TextEntry588())
                   ? TextTable.TextEntry590()
                   : TextTable.TextEntry591() + GetStringOrDefault(reader, 5),
-               rowType
+               category
             });
 
             ReportRow importedRow = new ReportRow {
-               Region = index,
-               Period = stcode,
+               Region = region,
+               Period = period,
                Hour = hour,
-               Category = rowType,
-               Subcategory = description,
-               BaseAmount = GetDecimalOrDefault(reader, 7),
-               AlternateAmount = GetDecimalOrDefault(reader, 8),
+               Category = category,
+               Subcategory = subcategory,
+               BaseAmount = GetRequiredDecimal(reader, 7),
+               AlternateAmount = GetRequiredDecimal(reader, 8),
             };
 
             for (int i = 0; i < 9; ++i)
             {
-               importedRow.Values[i] = GetDecimalOrDefault(reader, 9 + i);
+               importedRow.Values[i] = GetRequiredDecimal(reader, 9 + i);
             }
 
             if (hasSL)
             {
-               importedRow.ExtraA = GetDecimalOrDefault(reader, 26);
-               importedRow.ExtraB = GetDecimalOrDefault(reader, 28);
-               importedRow.ExtraC = GetDecimalOrDefault(reader, 29);
+               importedRow.ExtraA = GetRequiredDecimal(reader, 26);
+               importedRow.ExtraB = GetRequiredDecimal(reader, 28);
+               importedRow.ExtraC = GetRequiredDecimal(reader, 29);
             }
-            ImportedRow.Add(importedRow);
+            groupRows.Add(importedRow);
          }
 
-         if (ImportedRow.Count > 0)
+         if (groupRows.Count > 0)
          {
             if (chcInc != inc) throw new ReportException(TextTable.TextEntry586());
 
-            AddImportedRow(ImportedRow,
+            AddImportedRow(groupRows,
                ac, endBlnc, bgn, chcBgn, sr, endChc,
-               hasSL, balanceFlags, balanceIncomeTwin, dictLdg, accountInfo);
+               hasSL, balanceFlags, mismatchedPairs, dictLdg, hourGroups);
          }
 
          // The first type still enabled becomes the reference (checkIndex). Every other enabled
-         // type must agree with it, both row by row (the twin flags) and in all four bucket sums
+         // type must agree with it, both row by row (mismatchedPairs) and in all four bucket sums
          // of every group. Otherwise the data is rejected.
          int checkIndex = -1;
          for (int i = 0; i < 9; ++i)
@@ -696,7 +696,7 @@ namespace App.Reporting {
                if (checkIndex < 0) checkIndex = i;
                else
                {
-                  if (balanceIncomeTwin[checkIndex, i])
+                  if (mismatchedPairs[checkIndex, i])
                   {
                      throw new ReportException(TextTable.TextEntry592());
                   }
@@ -728,36 +728,36 @@ namespace App.Reporting {
 
          decimal countForValidReport = 0;
 
-         Dictionary<string, decimal[]> mapValidSLCode = new Dictionary<string, decimal[]>();
-         Dictionary<string, decimal[]> mapImportSLCode = new Dictionary<string, decimal[]>();
+         Dictionary<string, decimal[]> bucketSumsByKey = new Dictionary<string, decimal[]>();
+         Dictionary<string, decimal[]> detailSumsByKey = new Dictionary<string, decimal[]>();
          foreach (KeyValuePair<string, decimal[]> kvp in mapImportLdg)
          {
-            string[] arraySubAcc = serializer.Deserialize<string[]>(kvp.Key);
-            string subKey = MakeKey(arraySubAcc[0], arraySubAcc[1]);
+            string[] keyParts = serializer.Deserialize<string[]>(kvp.Key);
+            string subKey = MakeKey(keyParts[0], keyParts[1]);
 
-            decimal[] arraySLCodeDecimal;
-            if (!mapImportSLCode.TryGetValue(subKey, out arraySLCodeDecimal))
+            decimal[] sums;
+            if (!detailSumsByKey.TryGetValue(subKey, out sums))
             {
-               arraySLCodeDecimal = new decimal[6];
-               mapImportSLCode[subKey] = arraySLCodeDecimal;
+               sums = new decimal[6];
+               detailSumsByKey[subKey] = sums;
             }
-            for (int voidCount = 0; voidCount < 6; ++voidCount)
+            for (int i = 0; i < 6; ++i)
             {
-               arraySLCodeDecimal[voidCount] += kvp.Value[voidCount];
+               sums[i] += kvp.Value[i];
             }
          }
          foreach (ReportGroup group in dictLdg.Values)
          {
             string subKey = MakeKey(group.Region, group.Period);
-            decimal[] arraySL;
-            if (!mapValidSLCode.TryGetValue(subKey, out arraySL))
+            decimal[] sums;
+            if (!bucketSumsByKey.TryGetValue(subKey, out sums))
             {
-               arraySL = new decimal[3];
-               mapValidSLCode[subKey] = arraySL;
+               sums = new decimal[3];
+               bucketSumsByKey[subKey] = sums;
             }
-            for (int voidCount = 0; voidCount < 3; ++voidCount)
+            for (int i = 0; i < 3; ++i)
             {
-               arraySL[voidCount] += group.Buckets[checkIndex][voidCount + 1];
+               sums[i] += group.Buckets[checkIndex][i + 1];
             }
          }
          // Each report row is read as [region, period, count, ...]. Entries 4–6 must equal the
@@ -768,15 +768,15 @@ namespace App.Reporting {
             IList rowList = (IList)rowObj;
             countForValidReport += Convert.ToDecimal(rowList[2]);
 
-            decimal[] income;
-            if (!mapValidSLCode.TryGetValue(MakeKey(Convert.ToString(rowList[0]), Convert.ToString(rowList[1])), out income))
+            decimal[] bucketSums;
+            if (!bucketSumsByKey.TryGetValue(MakeKey(Convert.ToString(rowList[0]), Convert.ToString(rowList[1])), out bucketSums))
             {
-               income = new decimal[3];
+               bucketSums = new decimal[3];
             }
 
-            for (int valCount = 0; valCount < 3; ++valCount)
+            for (int i = 0; i < 3; ++i)
             {
-               if (income[valCount] != decimal.Parse(Convert.ToString(rowList[valCount + 4], CultureInfo.InvariantCulture), CultureInfo.InvariantCulture))
+               if (bucketSums[i] != decimal.Parse(Convert.ToString(rowList[i + 4], CultureInfo.InvariantCulture), CultureInfo.InvariantCulture))
                {
                   throw new ReportException(TextTable.TextEntry594());
                }
@@ -784,15 +784,15 @@ namespace App.Reporting {
 
             if (has33)
             {
-               decimal[] returnAmount;
-               if (!mapImportSLCode.TryGetValue(MakeKey(Convert.ToString(rowList[0]), Convert.ToString(rowList[1])), out returnAmount))
+               decimal[] detailSums;
+               if (!detailSumsByKey.TryGetValue(MakeKey(Convert.ToString(rowList[0]), Convert.ToString(rowList[1])), out detailSums))
                {
-                  returnAmount = new decimal[6];
+                  detailSums = new decimal[6];
                }
 
-               for (int valCount = 0; valCount < 6; ++valCount)
+               for (int i = 0; i < 6; ++i)
                {
-                  if (returnAmount[valCount] != decimal.Parse(Convert.ToString(rowList[valCount + 2], CultureInfo.InvariantCulture), CultureInfo.InvariantCulture))
+                  if (detailSums[i] != decimal.Parse(Convert.ToString(rowList[i + 2], CultureInfo.InvariantCulture), CultureInfo.InvariantCulture))
                   {
                      throw new ReportException(TextTable.TextEntry594());
                   }
@@ -800,7 +800,7 @@ namespace App.Reporting {
             }
          }
          // The counts in the report must add up to the number of groups read.
-         if (countForValidReport != iRealRow) { throw new ReportException(TextTable.TextEntry595()); }
+         if (countForValidReport != groupCount) { throw new ReportException(TextTable.TextEntry595()); }
 
          using (MemoryStream ms = new MemoryStream())
          {
@@ -831,7 +831,7 @@ namespace App.Reporting {
                foreach (string key in keys)
                {
                   ReportGroup info = dictLdg[key];
-                  decimal[] incomeID = info.Buckets[checkIndex];
+                  decimal[] buckets = info.Buckets[checkIndex];
 
                   // Puts a comma before every entry except the first, which keeps the array valid.
                   if (count++ > 0) sw.Write(',');
@@ -843,7 +843,7 @@ namespace App.Reporting {
                      + AgentConfig.ToJsonString(info.Subcategory));
                   for (int i = 0; i < 4; ++i)
                   {
-                     sw.Write(TextTable.TextEntry36() + GetDecimalJson(incomeID[i]));
+                     sw.Write(TextTable.TextEntry36() + GetDecimalJson(buckets[i]));
                   }
                   sw.Write(']');
                   // Flushes before the size check so that ms.Length includes the text just
@@ -890,12 +890,12 @@ namespace App.Reporting {
 
                   sw.Write(TextTable.TextEntry601());
                   count = 0;
-                  List<string> AccountInfoKeys = new List<string>(accountInfo.Keys);
-                  AccountInfoKeys.Sort(StringComparer.Ordinal);
-                  foreach (string key in AccountInfoKeys)
+                  List<string> hourGroupKeys = new List<string>(hourGroups.Keys);
+                  hourGroupKeys.Sort(StringComparer.Ordinal);
+                  foreach (string key in hourGroupKeys)
                   {
-                     ReportGroup info = accountInfo[key];
-                     decimal[] accountARR = info.Buckets[checkIndex];
+                     ReportGroup info = hourGroups[key];
+                     decimal[] buckets = info.Buckets[checkIndex];
                      if (count++ > 0) sw.Write(',');
 
                      sw.Write(TextTable.TextEntry497() + AgentConfig.ToJsonString(info.Region)
@@ -905,7 +905,7 @@ namespace App.Reporting {
                         + TextTable.TextEntry36() + AgentConfig.ToJsonString(info.Subcategory));
                      for (int i = 0; i < 4; ++i)
                      {
-                        sw.Write(TextTable.TextEntry36() + GetDecimalJson(accountARR[i]));
+                        sw.Write(TextTable.TextEntry36() + GetDecimalJson(buckets[i]));
                      }
                      sw.Write(']');
                      sw.Flush();
@@ -919,7 +919,7 @@ namespace App.Reporting {
 
                sw.Write('}');
                sw.Flush();
-               if (ms.Length > 100000000) {
+               if (ms.Length > CloudExporter.MaxOutputBytes) {
                   throw new ReportException(TextTable.TextEntry517());
                }
 
