@@ -21,7 +21,7 @@ namespace App.Reporting
         private bool serviceHealthy;
         private System.Windows.Forms.Timer statusTimer;
         private Label updateStatusLabel;
-        private Label lastDataLabel;
+        private Label sqlAccessLabel;
         private Button updateButton;
         private UpdateInfo availableUpdate;
         private bool releaseChecking;
@@ -52,7 +52,7 @@ namespace App.Reporting
         private Label cloudStatusLabel;
         private Label statusValue;
         private NumericUpDown pollMinutesInput;
-        private Button proofButton;
+        private Button verifyCloudButton;
         private Button syncNowButton;
         private Label statusMessageLabel;
         private Panel summaryPanel;
@@ -61,11 +61,11 @@ namespace App.Reporting
         private Label lastSyncTileValue;
         private Label pendingTileValue;
         private TextBox logOutput;
-        private bool setupAuthenticated;
+        private bool sqlVerified;
         private bool cloudVerified;
         private bool syncInProgress;
-        private bool registrationInProgress;
-        private DateTime registrationStartedUtc;
+        private bool syncRequestPending;
+        private DateTime syncRequestedUtc;
         private int verifiedTableCount;
         private bool showingWindow;
         private CheckBox allowSqlCheck;
@@ -73,7 +73,7 @@ namespace App.Reporting
         private Panel contentPanel;
         private ProgressBar statusWorkProgress;
         private Panel pagePanel;
-        private bool resizingTopology;
+        private bool applyingPageLayout;
         private DateTime nextReleaseCheckUtc = DateTime.MinValue;
         private string lastOfferedReleaseVersion = TextTable.TextEntry4();
         private string lastProofId = TextTable.TextEntry4();
@@ -92,7 +92,7 @@ namespace App.Reporting
 
         public void Start()
         {
-            InitializeService();
+            CheckServiceHealth();
             worker = new SyncWorker(config, Log);
             // The local worker is started only when the installed service failed the health check.
             // This keeps two sync loops from running against the same configuration.
@@ -124,7 +124,7 @@ namespace App.Reporting
             }
         }
 
-        private void InitializeService()
+        private void CheckServiceHealth()
         {
             try
             {
@@ -185,7 +185,7 @@ namespace App.Reporting
                 // The configuration is reloaded from disk, and this window adopts it only when the
                 // account flow succeeds.
                 AgentConfig loaded = AgentConfig.Load();
-                if (!AccountGate.RunAccountFlow(loaded, false, (IWin32Window)null))
+                if (!AccountGate.RunAccountFlow(loaded, false, null))
                 {
                     return;
                 }
@@ -430,7 +430,7 @@ namespace App.Reporting
             cloudTokenInput.Text = config.CloudToken ?? TextTable.TextEntry4();
             // The stored interval is in seconds and the control is in minutes. For example, 600
             // seconds shows as 10.
-            pollMinutesInput.Value = (decimal)(AgentConfig.ClampPollSeconds(config.PollIntervalSeconds) / 60);
+            pollMinutesInput.Value = AgentConfig.ClampPollSeconds(config.PollIntervalSeconds) / 60;
             if (!string.IsNullOrEmpty(config.CloudToken))
             {
                 cloudStatusLabel.Text = TextTable.TextEntry329();
@@ -439,7 +439,7 @@ namespace App.Reporting
             else
             {
                 cloudStatusLabel.Text = TextTable.TextEntry330();
-                cloudStatusLabel.ForeColor = Color.FromArgb(100, 116, 139);
+                cloudStatusLabel.ForeColor = ControlFactory.MutedColor;
             }
             UpdateSyncButton();
         }
@@ -489,14 +489,14 @@ namespace App.Reporting
                 syncNowButton.Enabled = false;
                 syncNowButton.BackColor = Color.FromArgb(203, 213, 225);
                 statusMessageLabel.Text = TextTable.TextEntry331();
-                statusMessageLabel.ForeColor = Color.FromArgb(100, 116, 139);
+                statusMessageLabel.ForeColor = ControlFactory.MutedColor;
             }
             else if (!cloudReady)
             {
                 syncNowButton.Enabled = false;
                 syncNowButton.BackColor = Color.FromArgb(203, 213, 225);
                 statusMessageLabel.Text = TextTable.TextEntry332();
-                statusMessageLabel.ForeColor = Color.FromArgb(100, 116, 139);
+                statusMessageLabel.ForeColor = ControlFactory.MutedColor;
             }
             else if (!config.AccountRegistered)
             {
@@ -509,7 +509,7 @@ namespace App.Reporting
             {
                 syncNowButton.Enabled = false;
                 syncNowButton.BackColor = Color.FromArgb(203, 213, 225);
-                statusMessageLabel.Text = registrationInProgress ? TextTable.TextEntry335() : TextTable.TextEntry334();
+                statusMessageLabel.Text = syncRequestPending ? TextTable.TextEntry335() : TextTable.TextEntry334();
                 statusMessageLabel.ForeColor = Color.FromArgb(16, 185, 129);
             }
             else
@@ -520,7 +520,7 @@ namespace App.Reporting
                 statusMessageLabel.ForeColor = ControlFactory.AccentColor;
             }
             syncNowButton.Text = syncInProgress
-                ? (registrationInProgress ? TextTable.TextEntry338() : TextTable.TextEntry334())
+                ? (syncRequestPending ? TextTable.TextEntry338() : TextTable.TextEntry334())
                 : TextTable.TextEntry337();
             if (statusWorkProgress != null)
             {
@@ -542,31 +542,31 @@ namespace App.Reporting
             // While a sync started from this window is still pending, the status file is read only
             // to decide whether the service has reacted to that request. Older file contents must
             // not be shown as the result of the new run.
-            if (registrationInProgress)
+            if (syncRequestPending)
             {
-                DateTime orderedStatus;
-                DateTime updatedStatus;
+                DateTime runStartedAt;
+                DateTime runUpdatedAt;
                 // The attempt counts as picked up when the file shows either a start time at or
                 // after the click, or a completed run with an update time at or after the click.
                 // Both times are converted to UTC before they are compared with
-                // registrationStartedUtc.
+                // syncRequestedUtc.
                 bool updatedByAttempt = status != null &&
-                    ((DateTime.TryParse(status.StartedAtUtc, out orderedStatus) &&
-                      orderedStatus.ToUniversalTime() >= registrationStartedUtc) ||
+                    ((DateTime.TryParse(status.StartedAtUtc, out runStartedAt) &&
+                      runStartedAt.ToUniversalTime() >= syncRequestedUtc) ||
                      (SyncSupport.IsSyncComplete(status) &&
-                      DateTime.TryParse(status.UpdatedAtUtc, out updatedStatus) &&
-                      updatedStatus.ToUniversalTime() >= registrationStartedUtc));
+                      DateTime.TryParse(status.UpdatedAtUtc, out runUpdatedAt) &&
+                      runUpdatedAt.ToUniversalTime() >= syncRequestedUtc));
                 // The service gets a 20-second grace window. If the click was at 10:00:00 UTC and
                 // nothing newer has appeared by then, the button stays busy until 10:00:20, and
                 // after that the attempt is reported as not picked up.
-                if (!updatedByAttempt && DateTime.UtcNow < registrationStartedUtc.AddSeconds(20))
+                if (!updatedByAttempt && DateTime.UtcNow < syncRequestedUtc.AddSeconds(20))
                 {
                     UpdateSyncButton();
                     return;
                 }
                 // From this point the pending flag is cleared whichever way the check went, so the
                 // next timer tick takes the normal status path.
-                registrationInProgress = false;
+                syncRequestPending = false;
                 if (!updatedByAttempt)
                 {
                     syncInProgress = false;
@@ -575,35 +575,35 @@ namespace App.Reporting
                     return;
                 }
             }
-            lastDataLabel.Text = LicenseLabels.MapStatusKey(status == null ? null : status.SqlAccessStatus);
-            lastDataLabel.ForeColor = status != null &&
+            sqlAccessLabel.Text = LicenseLabels.MapStatusKey(status == null ? null : status.SqlAccessStatus);
+            sqlAccessLabel.ForeColor = status != null &&
                 (status.SqlAccessStatus == TextTable.TextEntry342() ||
                  status.SqlAccessStatus == TextTable.TextEntry343() ||
                  status.SqlAccessStatus == TextTable.TextEntry344())
                 ? Color.FromArgb(180, 83, 9)
-                : Color.FromArgb(100, 116, 139);
+                : ControlFactory.MutedColor;
             if (status == null)
             {
                 sqlTileValue.Text = TextTable.TextEntry345();
                 cloudTileValue.Text = TextTable.TextEntry345();
-                setupAuthenticated = false;
+                sqlVerified = false;
                 cloudVerified = false;
                 syncInProgress = false;
                 UpdateSyncButton();
                 statusMessageLabel.Text = running ? TextTable.TextEntry347() : TextTable.TextEntry346();
                 return;
             }
-            setupAuthenticated = status.SqlVerified;
+            sqlVerified = status.SqlVerified;
             cloudVerified = status.CloudVerified;
             syncInProgress = status.State == TextTable.TextEntry836() || status.State == TextTable.TextEntry845();
-            sqlTileValue.Text = setupAuthenticated
+            sqlTileValue.Text = sqlVerified
                 ? TextTable.TextEntry349()
                 : (status.State == TextTable.TextEntry294() && cloudVerified ? TextTable.TextEntry348() : TextTable.TextEntry345());
             cloudTileValue.Text = cloudVerified
                 ? TextTable.TextEntry350()
                 : (status.State == TextTable.TextEntry294() ? TextTable.TextEntry348() : TextTable.TextEntry345());
-            sqlTileValue.ForeColor = setupAuthenticated ? Color.FromArgb(16, 185, 129) : Color.FromArgb(100, 116, 139);
-            cloudTileValue.ForeColor = cloudVerified ? Color.FromArgb(16, 185, 129) : Color.FromArgb(100, 116, 139);
+            sqlTileValue.ForeColor = sqlVerified ? Color.FromArgb(16, 185, 129) : ControlFactory.MutedColor;
+            cloudTileValue.ForeColor = cloudVerified ? Color.FromArgb(16, 185, 129) : ControlFactory.MutedColor;
             DateTime lastSyncUtc;
             if (DateTime.TryParse(status.LastSyncUtc, out lastSyncUtc))
             {
@@ -801,7 +801,7 @@ namespace App.Reporting
                 Invoke((Action)delegate
                 {
                     testSqlButton.Enabled = true;
-                    setupAuthenticated = success;
+                    sqlVerified = success;
                     if (success)
                     {
                         Match match = Regex.Match(output, TextTable.TextEntry1494());
@@ -829,7 +829,7 @@ namespace App.Reporting
             });
         }
 
-        private void ResendProof(object sender, EventArgs e)
+        private void VerifyCloudStatus(object sender, EventArgs e)
         {
             ReadControlsIntoConfig();
             config.Save();
@@ -838,7 +838,7 @@ namespace App.Reporting
                 MessageBox.Show(TextTable.TextEntry366(), TextTable.TextEntry367());
                 return;
             }
-            proofButton.Enabled = false;
+            verifyCloudButton.Enabled = false;
             Log(TextTable.TextEntry368());
             string email = config.CustomerEmail;
             string cloudToken = config.CloudToken;
@@ -849,7 +849,7 @@ namespace App.Reporting
                 bool succeeded = ApiClient.PostJson(TextTable.TextEntry448(), cloudToken, new EmailOnly<string>(email), out response, out errorMessage);
                 Invoke((Action)delegate
                 {
-                    proofButton.Enabled = true;
+                    verifyCloudButton.Enabled = true;
                     // A result that comes back after the email or token has changed belongs to
                     // other credentials, so it is discarded.
                     if (config.CustomerEmail != email || config.CloudToken != cloudToken)
@@ -890,8 +890,8 @@ namespace App.Reporting
             // than a visible, enabled click.
             if (!syncNowButton.Enabled) { return; }
             syncInProgress = true;
-            registrationInProgress = true;
-            registrationStartedUtc = DateTime.UtcNow;
+            syncRequestPending = true;
+            syncRequestedUtc = DateTime.UtcNow;
             UpdateSyncButton();
             // The button is redrawn at once so that the busy state shows before the synchronous
             // load and save below.
@@ -912,7 +912,7 @@ namespace App.Reporting
             }
             catch
             {
-                registrationInProgress = false;
+                syncRequestPending = false;
                 syncInProgress = false;
                 UpdateSyncButton();
                 statusMessageLabel.Text = TextTable.TextEntry370();
@@ -998,10 +998,10 @@ namespace App.Reporting
             AutoScaleDimensions = new SizeF(96f, 96f);
             int preferredWidth = 1000;
             int preferredHeight = 740;
-            Rectangle primaryScreen = Screen.PrimaryScreen.WorkingArea;
+            Rectangle workingArea = Screen.PrimaryScreen.WorkingArea;
             // The window height is limited to the screen's working area less 70 pixels, so on
             // short screens the 740-pixel target is reduced.
-            ClientSize = new Size(preferredWidth, Math.Min(preferredHeight, primaryScreen.Height - 70));
+            ClientSize = new Size(preferredWidth, Math.Min(preferredHeight, workingArea.Height - 70));
             MinimumSize = new Size(900, 600);
             StartPosition = FormStartPosition.CenterScreen;
 
@@ -1117,7 +1117,7 @@ namespace App.Reporting
             Shown += delegate
             {
                 RecordScaleState(pagePanel);
-                ApplyTopologyLayout();
+                ApplyPageLayout();
             };
             Log(TextTable.TextEntry405());
         }
@@ -1156,12 +1156,12 @@ namespace App.Reporting
             }
         }
 
-        private void ApplyTopologyLayout()
+        private void ApplyPageLayout()
         {
             // The re-entrancy flag stops the Resize event that this method raises from recursing.
             // Layout is skipped until the scale snapshot exists.
-            if (resizingTopology || pagePanel == null || !scaleWidths.ContainsKey(pagePanel)) { return; }
-            resizingTopology = true;
+            if (applyingPageLayout || pagePanel == null || !scaleWidths.ContainsKey(pagePanel)) { return; }
+            applyingPageLayout = true;
             try
             {
                 pagePanel.Left = 24;
@@ -1173,7 +1173,7 @@ namespace App.Reporting
             }
             finally
             {
-                resizingTopology = false;
+                applyingPageLayout = false;
             }
         }
 
@@ -1339,7 +1339,7 @@ namespace App.Reporting
             backupCheck.Font = new Font(TextTable.TextEntry378(), 9f);
             backupCheck.ForeColor = ControlFactory.TextColor;
             database.Controls.Add(backupCheck);
-            lastDataLabel = ControlFactory.CreateLabel(database, TextTable.TextEntry438(), 24, 280, 688, 52, 9f, false, ControlFactory.MutedColor);
+            sqlAccessLabel = ControlFactory.CreateLabel(database, TextTable.TextEntry438(), 24, 280, 688, 52, 9f, false, ControlFactory.MutedColor);
             testSqlButton = ActionButton(database, TextTable.TextEntry439(), 324, 340, 176, 42, false, TestSqlConnection);
             saveSqlButton = ActionButton(database, TextTable.TextEntry411(), 518, 340, 194, 42, true, SaveSqlSettings);
         }
@@ -1361,7 +1361,7 @@ namespace App.Reporting
             ControlFactory.CreateLabel(automation, TextTable.TextEntry441(), 110, 118, 480, 24, 9f, false, ControlFactory.MutedColor);
             ActionButton(automation, TextTable.TextEntry411(), 550, 105, 162, 42, false, SaveAdvancedSettings);
             statusValue = ControlFactory.CreateLabel(automation, TextTable.TextEntry442(), 24, 162, 688, 32, 9f, false, ControlFactory.MutedColor);
-            proofButton = ActionButton(automation, TextTable.TextEntry443(), 24, 204, 144, 42, false, ResendProof);
+            verifyCloudButton = ActionButton(automation, TextTable.TextEntry443(), 24, 204, 144, 42, false, VerifyCloudStatus);
             updateButton = ActionButton(automation, TextTable.TextEntry444(), 184, 204, 176, 42, false, UpdateButtonClicked);
             updateStatusLabel = ControlFactory.CreateLabel(automation, TextTable.TextEntry311(), 380, 206, 332, 48, 9f, false, ControlFactory.MutedColor);
             ControlFactory.CreateLabel(automation, TextTable.TextEntry445(), 24, 268, 440, 24, 8f, true, ControlFactory.MutedColor);
@@ -1551,7 +1551,7 @@ namespace App.Reporting
 
         private void PageAreaResized(object sender, EventArgs e)
         {
-            ApplyTopologyLayout();
+            ApplyPageLayout();
         }
 
         private void CloudTokenChanged(object sender, EventArgs e)
@@ -1577,7 +1577,7 @@ namespace App.Reporting
 
         private void SqlFieldChanged(object sender, EventArgs e)
         {
-            setupAuthenticated = false;
+            sqlVerified = false;
             UpdateSyncButton();
         }
 

@@ -58,7 +58,7 @@ namespace App.Reporting
     }
 
     /// <summary>
-    /// Installs or updates the Windows service so that it matches what MainForm.InitializeService
+    /// Installs or updates the Windows service so that it matches what MainForm.CheckServiceHealth
     /// checks: the exe at InstallLocation.BinaryPath, automatic start and the expected image path.
     /// </summary>
     public static class ServiceUpdater

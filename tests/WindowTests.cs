@@ -120,8 +120,8 @@ namespace App.Reporting.Tests
                     Assert.True(syncNow.Enabled);
 
                     // A click 30 seconds ago, then a run that started before it but finished after it.
-                    field("registrationInProgress").SetValue(form, true);
-                    field("registrationStartedUtc").SetValue(form, DateTime.UtcNow.AddSeconds(-30));
+                    field("syncRequestPending").SetValue(form, true);
+                    field("syncRequestedUtc").SetValue(form, DateTime.UtcNow.AddSeconds(-30));
                     tick(TextTable.TextEntry852(), DateTime.UtcNow.AddMinutes(-2));
                     Assert.Equal("m" + TextTable.TextEntry4(), ((Label)field("statusMessageLabel").GetValue(form)).Text);
                 }
