@@ -54,13 +54,13 @@ namespace App.Reporting
         [DebuggerHidden]
         public override int GetHashCode()
         {
-            // Each field is mixed in as num = -1521134295 * num + fieldHash. The arithmetic wraps
+            // Each field is mixed in as hash = -1521134295 * hash + fieldHash. The arithmetic wraps
             // on overflow in the default unchecked context. Objects that are equal give equal
             // hashes because both use the same comparers.
-            var num = 122400028;
-            num = -1521134295 * num + EqualityComparer<T0>.Default.GetHashCode(emailField);
-            num = -1521134295 * num + EqualityComparer<T1>.Default.GetHashCode(reportsField);
-            return num;
+            var hash = 122400028;
+            hash = -1521134295 * hash + EqualityComparer<T0>.Default.GetHashCode(emailField);
+            hash = -1521134295 * hash + EqualityComparer<T1>.Default.GetHashCode(reportsField);
+            return hash;
         }
     }
 
@@ -102,9 +102,9 @@ namespace App.Reporting
         {
             // The seed differs from the other holder types, but Equals already rejects other
             // types, so the seed has no effect on equality.
-            var num = -574392068;
-            num = -1521134295 * num + EqualityComparer<T0>.Default.GetHashCode(emailField);
-            return num;
+            var hash = -574392068;
+            hash = -1521134295 * hash + EqualityComparer<T0>.Default.GetHashCode(emailField);
+            return hash;
         }
     }
 }

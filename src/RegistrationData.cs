@@ -99,14 +99,14 @@ namespace App.Reporting
         [DebuggerHidden]
         public override int GetHashCode()
         {
-            var num = 498642638;
-            num = -1521134295 * num + EqualityComparer<T0>.Default.GetHashCode(emailField);
-            num = -1521134295 * num + EqualityComparer<T1>.Default.GetHashCode(companyNameField);
-            num = -1521134295 * num + EqualityComparer<T2>.Default.GetHashCode(passwordField);
-            num = -1521134295 * num + EqualityComparer<T3>.Default.GetHashCode(confirmPasswordField);
-            num = -1521134295 * num + EqualityComparer<T4>.Default.GetHashCode(reportsField);
-            num = -1521134295 * num + EqualityComparer<T5>.Default.GetHashCode(emailProofField);
-            return num;
+            var hash = 498642638;
+            hash = -1521134295 * hash + EqualityComparer<T0>.Default.GetHashCode(emailField);
+            hash = -1521134295 * hash + EqualityComparer<T1>.Default.GetHashCode(companyNameField);
+            hash = -1521134295 * hash + EqualityComparer<T2>.Default.GetHashCode(passwordField);
+            hash = -1521134295 * hash + EqualityComparer<T3>.Default.GetHashCode(confirmPasswordField);
+            hash = -1521134295 * hash + EqualityComparer<T4>.Default.GetHashCode(reportsField);
+            hash = -1521134295 * hash + EqualityComparer<T5>.Default.GetHashCode(emailProofField);
+            return hash;
         }
     }
 }

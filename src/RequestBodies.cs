@@ -68,11 +68,11 @@ namespace App.Reporting
         [DebuggerHidden]
         public override int GetHashCode()
         {
-            var num = -52578256;
-            num = -1521134295 * num + EqualityComparer<T0>.Default.GetHashCode(emailField);
-            num = -1521134295 * num + EqualityComparer<T1>.Default.GetHashCode(stateField);
-            num = -1521134295 * num + EqualityComparer<T2>.Default.GetHashCode(codeField);
-            return num;
+            var hash = -52578256;
+            hash = -1521134295 * hash + EqualityComparer<T0>.Default.GetHashCode(emailField);
+            hash = -1521134295 * hash + EqualityComparer<T1>.Default.GetHashCode(stateField);
+            hash = -1521134295 * hash + EqualityComparer<T2>.Default.GetHashCode(codeField);
+            return hash;
         }
     }
 
@@ -154,13 +154,13 @@ namespace App.Reporting
         [DebuggerHidden]
         public override int GetHashCode()
         {
-            var num = 1309773958;
-            num = -1521134295 * num + EqualityComparer<T0>.Default.GetHashCode(emailField);
-            num = -1521134295 * num + EqualityComparer<T1>.Default.GetHashCode(companyNameField);
-            num = -1521134295 * num + EqualityComparer<T2>.Default.GetHashCode(passwordField);
-            num = -1521134295 * num + EqualityComparer<T3>.Default.GetHashCode(confirmPasswordField);
-            num = -1521134295 * num + EqualityComparer<T4>.Default.GetHashCode(reportsField);
-            return num;
+            var hash = 1309773958;
+            hash = -1521134295 * hash + EqualityComparer<T0>.Default.GetHashCode(emailField);
+            hash = -1521134295 * hash + EqualityComparer<T1>.Default.GetHashCode(companyNameField);
+            hash = -1521134295 * hash + EqualityComparer<T2>.Default.GetHashCode(passwordField);
+            hash = -1521134295 * hash + EqualityComparer<T3>.Default.GetHashCode(confirmPasswordField);
+            hash = -1521134295 * hash + EqualityComparer<T4>.Default.GetHashCode(reportsField);
+            return hash;
         }
     }
 
@@ -227,11 +227,11 @@ namespace App.Reporting
         [DebuggerHidden]
         public override int GetHashCode()
         {
-            var num = 1466997025;
-            num = -1521134295 * num + EqualityComparer<T0>.Default.GetHashCode(emailField);
-            num = -1521134295 * num + EqualityComparer<T1>.Default.GetHashCode(waitMsField);
-            num = -1521134295 * num + EqualityComparer<T2>.Default.GetHashCode(connectorVersionField);
-            return num;
+            var hash = 1466997025;
+            hash = -1521134295 * hash + EqualityComparer<T0>.Default.GetHashCode(emailField);
+            hash = -1521134295 * hash + EqualityComparer<T1>.Default.GetHashCode(waitMsField);
+            hash = -1521134295 * hash + EqualityComparer<T2>.Default.GetHashCode(connectorVersionField);
+            return hash;
         }
     }
 
@@ -299,11 +299,11 @@ namespace App.Reporting
         [DebuggerHidden]
         public override int GetHashCode()
         {
-            var num = 1341204030;
-            num = -1521134295 * num + EqualityComparer<T0>.Default.GetHashCode(emailField);
-            num = -1521134295 * num + EqualityComparer<T1>.Default.GetHashCode(challengeIdField);
-            num = -1521134295 * num + EqualityComparer<T2>.Default.GetHashCode(codeField);
-            return num;
+            var hash = 1341204030;
+            hash = -1521134295 * hash + EqualityComparer<T0>.Default.GetHashCode(emailField);
+            hash = -1521134295 * hash + EqualityComparer<T1>.Default.GetHashCode(challengeIdField);
+            hash = -1521134295 * hash + EqualityComparer<T2>.Default.GetHashCode(codeField);
+            return hash;
         }
     }
 }
