@@ -37,103 +37,103 @@ namespace App.Reporting
         private static string lastIdentity;
         static DatabaseInspector()
         {
-            TableRule[] v= new TableRule[15];
-            v[0]= new TableRule{
+            TableRule[] rules= new TableRule[15];
+            rules[0]= new TableRule{
                     Group = TextTable.TextEntry6(),
                     Name = TextTable.TextEntry202(),
                     Columns = new string[] { TextTable.TextEntry127(), TextTable.TextEntry154(), TextTable.TextEntry155(), TextTable.TextEntry156(), TextTable.TextEntry157(), TextTable.TextEntry158(), TextTable.TextEntry159(), TextTable.TextEntry160(), TextTable.TextEntry161(), TextTable.TextEntry1238(), TextTable.TextEntry1239() },
                     Recommendation = TextTable.TextEntry1240(),
                 };
-            v[1]= new TableRule{
+            rules[1]= new TableRule{
                     Group = TextTable.TextEntry6(),
                     Name = TextTable.TextEntry212(),
                     Columns = new string[] { TextTable.TextEntry127(), TextTable.TextEntry154(), TextTable.TextEntry205(), TextTable.TextEntry138(), TextTable.TextEntry207(), TextTable.TextEntry211(), TextTable.TextEntry208(), TextTable.TextEntry1241() },
                     Recommendation = TextTable.TextEntry1242(),
                 };
-            v[2]= new TableRule{
+            rules[2]= new TableRule{
                     Group = TextTable.TextEntry6(),
                     Name = TextTable.TextEntry167(),
                     Columns = new string[] { TextTable.TextEntry127(), TextTable.TextEntry128(), TextTable.TextEntry129() },
                     Recommendation = TextTable.TextEntry1243(),
                 };
-            v[3]= new TableRule{
+            rules[3]= new TableRule{
                     Group = TextTable.TextEntry6(),
                     Name = TextTable.TextEntry181(),
                     Columns = new string[] { TextTable.TextEntry138(), TextTable.TextEntry174() },
                     Recommendation = TextTable.TextEntry1244(),
                 };
-            v[4]= new TableRule{
+            rules[4]= new TableRule{
                     Group = TextTable.TextEntry6(),
                     Name = TextTable.TextEntry194(),
                     Columns = new string[] { TextTable.TextEntry132(), TextTable.TextEntry700(), TextTable.TextEntry699() },
                     Recommendation = TextTable.TextEntry1245(),
                 };
-            v[5]= new TableRule{
+            rules[5]= new TableRule{
                     Group = TextTable.TextEntry315(),
                     Name = TextTable.TextEntry198(),
                     Columns = new string[] { TextTable.TextEntry127(), TextTable.TextEntry138(), TextTable.TextEntry139(), TextTable.TextEntry140(), TextTable.TextEntry1246() },
                     Recommendation = TextTable.TextEntry1247(),
                 };
-            v[6]= new TableRule{
+            rules[6]= new TableRule{
                     Group = TextTable.TextEntry315(),
                     Name = TextTable.TextEntry167(),
                     Columns = new string[] { TextTable.TextEntry127(), TextTable.TextEntry128(), TextTable.TextEntry129() },
                     Recommendation = TextTable.TextEntry1243(),
                 };
-            v[7]= new TableRule{
+            rules[7]= new TableRule{
                     Group = TextTable.TextEntry315(),
                     Name = TextTable.TextEntry181(),
                     Columns = new string[] { TextTable.TextEntry138(), TextTable.TextEntry174(), TextTable.TextEntry172() },
                     Recommendation = TextTable.TextEntry1248(),
                 };
-            v[8]= new TableRule{
+            rules[8]= new TableRule{
                     Group = TextTable.TextEntry315(),
                     Name = TextTable.TextEntry194(),
                     Columns = new string[] { TextTable.TextEntry132(), TextTable.TextEntry133(), TextTable.TextEntry134(), TextTable.TextEntry700(), TextTable.TextEntry699() },
                     Recommendation = TextTable.TextEntry1249(),
                 };
-            v[9]= new TableRule{
+            rules[9]= new TableRule{
                     Group = TextTable.TextEntry315(),
                     Name = TextTable.TextEntry190(),
                     Columns = new string[] { TextTable.TextEntry187(), TextTable.TextEntry185(), TextTable.TextEntry188(), TextTable.TextEntry189() },
                     Recommendation = TextTable.TextEntry1250(),
                 };
-            v[10]= new TableRule{
+            rules[10]= new TableRule{
                     Group = TextTable.TextEntry315(),
                     Name = TextTable.TextEntry1251(),
                     Columns = new string[] { TextTable.TextEntry127(), TextTable.TextEntry1252(), TextTable.TextEntry1253(), TextTable.TextEntry1254(), TextTable.TextEntry1255() },
                     IsAdvisory = true,
                     Recommendation = TextTable.TextEntry1256(),
                 };
-            v[11]= new TableRule{
+            rules[11]= new TableRule{
                     Group = TextTable.TextEntry315(),
                     Name = TextTable.TextEntry225(),
                     Columns = new string[0],
                     IsAdvisory = true,
                     Recommendation = TextTable.TextEntry1256(),
                 };
-            v[12]= new TableRule{
+            rules[12]= new TableRule{
                     Group = TextTable.TextEntry315(),
                     Name = TextTable.TextEntry1257(),
                     Columns = new string[0],
                     IsAdvisory = true,
                     Recommendation = TextTable.TextEntry1258(),
                 };
-            v[13]= new TableRule{
+            rules[13]= new TableRule{
                     Group = TextTable.TextEntry315(),
                     Name = TextTable.TextEntry1259(),
                     Columns = new string[0],
                     IsAdvisory = true,
                     Recommendation = TextTable.TextEntry1258(),
                 };
-            v[14]= new TableRule{
+            rules[14]= new TableRule{
                     Group = TextTable.TextEntry315(),
                     Name = TextTable.TextEntry1260(),
                     Columns = new string[0],
                     IsAdvisory = true,
                     Recommendation = TextTable.TextEntry1258(),
                 };
-            Rules=v;
+            Rules=rules;
             RequiredTables=new string[] { TextTable.TextEntry202(), TextTable.TextEntry212(), TextTable.TextEntry198(), TextTable.TextEntry181(), TextTable.TextEntry194(), TextTable.TextEntry167() };
             SendInterval=TimeSpan.FromHours(6d);
             // With MinValue, the first interval check always passes.
@@ -212,7 +212,7 @@ namespace App.Reporting
         {
             // The UTC time and the database name are recorded before connecting, so they stay
             // fixed even if later queries are slow.
-            System.Collections.Generic.Dictionary<string, object> file1=new System.Collections.Generic.Dictionary<string, object>{
+            System.Collections.Generic.Dictionary<string, object> report=new System.Collections.Generic.Dictionary<string, object>{
                 { TextTable.TextEntry1135(),SchemaVersion},
                 { TextTable.TextEntry1082(),typeof(DatabaseInspector).Assembly.GetName().Version.ToString()},
                 { TextTable.TextEntry971(),DateTime.UtcNow.ToString(TextTable.TextEntry296())},
@@ -221,8 +221,8 @@ namespace App.Reporting
             // query text, not by reconnecting.
             using(SqlConnection connection=new SqlConnection(SyncExporter.BuildConnectionString(target))) {
                 connection.Open();
-                using(SqlCommand pragma=new SqlCommand(TextTable.TextEntry1049(),connection)){
-                    pragma.ExecuteNonQuery();
+                using(SqlCommand setup=new SqlCommand(TextTable.TextEntry1049(),connection)){
+                    setup.ExecuteNonQuery();
                 }
                 System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> candidates=new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();
                 System.Collections.Generic.List<string> databases=new System.Collections.Generic.List<string>();
@@ -262,7 +262,7 @@ namespace App.Reporting
                 }
                 // OrderByDescending is stable, so databases with equal scores keep their scan
                 // order.
-                file1[TextTable.TextEntry1225()]=candidates.OrderByDescending(delegate(System.Collections.Generic.Dictionary<string, object> row) {
+                report[TextTable.TextEntry1225()]=candidates.OrderByDescending(delegate(System.Collections.Generic.Dictionary<string, object> row) {
                     return (int)row[TextTable.TextEntry1223()];
                   }).ToArray();
                 // Some table names appear in both groups, so Distinct queries each table once. Its
@@ -296,7 +296,7 @@ namespace App.Reporting
                         }
                     }
                 }
-                file1[TextTable.TextEntry402()]=DatabaseInspector.BuildRuleReports(tableColumns,populatedTables).ToArray();
+                report[TextTable.TextEntry402()]=DatabaseInspector.BuildRuleReports(tableColumns,populatedTables).ToArray();
                 // Storage is queried only when this table exists, has this column and holds rows.
                 // Otherwise the report has no storage entry.
                 if(tableColumns.ContainsKey(TextTable.TextEntry194()) && tableColumns[TextTable.TextEntry194()].Contains(TextTable.TextEntry133()) && populatedTables.Contains(TextTable.TextEntry194()))
@@ -311,7 +311,7 @@ namespace App.Reporting
                                     // the zero-allocation case.
                                     long allocated=reader.IsDBNull(0) ? 0 : reader.GetInt64(0);
                                     long available=reader.IsDBNull(1) ? 0 : reader.GetInt64(1);
-                                    file1[TextTable.TextEntry1229()]=new System.Collections.Generic.Dictionary<string, object>{
+                                    report[TextTable.TextEntry1229()]=new System.Collections.Generic.Dictionary<string, object>{
                                         { TextTable.TextEntry1230(),allocated},
                                         { TextTable.TextEntry1231(),available},
                                         { TextTable.TextEntry1232(),DatabaseInspector.ClassifyUsage(allocated,available)}};
@@ -319,11 +319,11 @@ namespace App.Reporting
                             }
                         }
                     }catch(SqlException){
-                          file1[TextTable.TextEntry1229()]=new System.Collections.Generic.Dictionary<string, object>{
+                          report[TextTable.TextEntry1229()]=new System.Collections.Generic.Dictionary<string, object>{
                               { TextTable.TextEntry1232(),TextTable.TextEntry635()}};
                     }
             }
-            return file1;
+            return report;
         }
         private static string QuoteIdentifier(string name)
         {
@@ -342,26 +342,26 @@ namespace App.Reporting
             // querying or sending anything, and without calling onStatus.
             if(identity==lastIdentity && DateTime.UtcNow-lastSent<SendInterval)
                 return OptionKind.OK;
-            System.Collections.Generic.Dictionary<string, object> file1;
+            System.Collections.Generic.Dictionary<string, object> report;
             // Any exception during collection still produces a report to upload. It carries only
             // the schema version, the time and an error text, and for a SqlException that text
             // includes the error number in invariant culture.
-            try{ file1=QueryDatabaseReport(target);}
+            try{ report=QueryDatabaseReport(target);}
             catch(Exception collectionError)
             {
                 SqlException sqlError=collectionError as SqlException;
-                file1=new System.Collections.Generic.Dictionary<string, object>{
+                report=new System.Collections.Generic.Dictionary<string, object>{
                     { TextTable.TextEntry1135(),SchemaVersion},
                     { TextTable.TextEntry971(),DateTime.UtcNow.ToString(TextTable.TextEntry296())},
                     { TextTable.TextEntry544(),sqlError!=null ? TextTable.TextEntry1235()+sqlError.Number.ToString(CultureInfo.InvariantCulture):TextTable.TextEntry1234()}};
             }
             // The customer email is added on both the full and the error path.
-            file1[TextTable.TextEntry1040()]=target.CustomerEmail;
+            report[TextTable.TextEntry1040()]=target.CustomerEmail;
             System.Collections.Generic.Dictionary<string, object> response;
             string sendFailure;
             // A failed post returns Failed without calling onStatus and leaves the throttle state
             // unchanged.
-            if(!ApiClient.PostJson(TextTable.TextEntry1236(),target.CloudToken,file1,out response,out sendFailure))
+            if(!ApiClient.PostJson(TextTable.TextEntry1236(),target.CloudToken,report,out response,out sendFailure))
                 return OptionKind.Failed;
             // The throttle state changes only after a successful post, so a failed send is retried
             // on the next call. These fields are static and shared by every caller in the process.

@@ -42,11 +42,11 @@ namespace App.Reporting
 
         static Dictionary<string, object> DefaultVerifier(AgentConfig c)
         {
-            Dictionary<string, object> r; string err;
+            Dictionary<string, object> response; string err;
             if (!ApiClient.PostJson(TextTable.TextEntry448(),
-                    c.CloudToken, new { customerEmail = c.CustomerEmail }, out r, out err))
+                    c.CloudToken, new { customerEmail = c.CustomerEmail }, out response, out err))
                 throw new InvalidOperationException(TextTable.TextEntry835());
-            return r;
+            return response;
         }
 
         static void DefaultProvisioner(AgentConfig c)
@@ -172,9 +172,9 @@ namespace App.Reporting
                 CurrentState.NextAttemptSeconds = 60;
                 // The verified flags are set right after each step succeeds, so they tell which
                 // step threw: cloud verification, then SQL, then the later steps.
-                var phase = !CurrentState.CloudVerified ? TextTable.TextEntry858() :
+                var failedStep = !CurrentState.CloudVerified ? TextTable.TextEntry858() :
                     (!CurrentState.SqlVerified ? TextTable.TextEntry857() : TextTable.TextEntry856());
-                CurrentState.Message = phase + TextTable.TextEntry859() + SecurityHelpers.DescribeError(ex);
+                CurrentState.Message = failedStep + TextTable.TextEntry859() + SecurityHelpers.DescribeError(ex);
                 log(CurrentState.Message);
             }
             // Elapsed time and the final save run on the success and the exception path alike; the
@@ -191,9 +191,9 @@ namespace App.Reporting
             {
                 // The fixed offset 12 assumes the prefix matched above is exactly 12 characters;
                 // changing that prefix string requires changing this offset.
-                var state = message.Substring(12);
-                if (state == TextTable.TextEntry861() || state == TextTable.TextEntry862() || state == TextTable.TextEntry863() || state == TextTable.TextEntry864() || state == TextTable.TextEntry865() || state == TextTable.TextEntry866() || state == TextTable.TextEntry867() || state == TextTable.TextEntry868())
-                    return state;
+                var phase = message.Substring(12);
+                if (phase == TextTable.TextEntry861() || phase == TextTable.TextEntry862() || phase == TextTable.TextEntry863() || phase == TextTable.TextEntry864() || phase == TextTable.TextEntry865() || phase == TextTable.TextEntry866() || phase == TextTable.TextEntry867() || phase == TextTable.TextEntry868())
+                    return phase;
             }
             if (message.StartsWith(TextTable.TextEntry869(), StringComparison.Ordinal))
                 return TextTable.TextEntry870();
@@ -275,8 +275,8 @@ namespace App.Reporting
 
         public static void WriteStatusFile(SyncStatus state)
         {
-            var dir = Path.Combine(AgentConfig.GetDataDirectory(), TextTable.TextEntry883());
-            var temp = dir + TextTable.TextEntry884() + Guid.NewGuid().ToString(TextTable.TextEntry61());
+            var path = Path.Combine(AgentConfig.GetDataDirectory(), TextTable.TextEntry883());
+            var temp = path + TextTable.TextEntry884() + Guid.NewGuid().ToString(TextTable.TextEntry61());
             try
             {
                 File.WriteAllText(temp, new JavaScriptSerializer().Serialize(state));
@@ -289,11 +289,11 @@ namespace App.Reporting
                 File.SetAccessControl(temp, sec);
                 // The status is written to a temporary file first and then swapped in, so a reader
                 // never sees a half-written file.
-                if (File.Exists(dir)) File.Replace(temp, dir, null);
-                else File.Move(temp, dir);
+                if (File.Exists(path)) File.Replace(temp, path, null);
+                else File.Move(temp, path);
                 // Access rules are set again after the swap because File.Replace can leave the
                 // destination with its previous rules.
-                File.SetAccessControl(dir, sec);
+                File.SetAccessControl(path, sec);
             }
             finally { if (File.Exists(temp)) File.Delete(temp); }
         }

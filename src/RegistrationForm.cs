@@ -144,7 +144,7 @@ namespace App.Reporting
             {
                 Dictionary<string, object> responseData;
                 string errorMessage;
-                bool hasCustomError;
+                bool alreadyRegistered;
                 // The first delegate posts the registration with the given email proof. The second
                 // delegate supplies that proof when the service asks for verification. It returns
                 // null when the form is gone or the user cancels.
@@ -191,7 +191,7 @@ namespace App.Reporting
                     },
                     out responseData,
                     out errorMessage,
-                    out hasCustomError);
+                    out alreadyRegistered);
                 // When the form is already gone, the result is dropped. No UI update is attempted.
                 if (IsDisposed || Disposing || !IsHandleCreated)
                 {
@@ -221,9 +221,9 @@ namespace App.Reporting
                         confirmPasswordBox.Clear();
                         if (!succeeded)
                         {
-                            // When hasCustomError is set, a fixed message replaces the service's
+                            // When alreadyRegistered is set, a fixed message replaces the service's
                             // error text.
-                            statusLabel.Text = hasCustomError ? TextTable.TextEntry1513() : errorMessage;
+                            statusLabel.Text = alreadyRegistered ? TextTable.TextEntry1513() : errorMessage;
                             return;
                         }
 
