@@ -104,7 +104,7 @@ namespace App.Reporting
         }
 
         /// <summary>Reports an account or sync event to the cloud; failures are ignored.</summary>
-        public static void PostAccountRequest(AgentConfig config, string eventName, string detail)
+        public static void PostAccountEvent(AgentConfig config, string eventName, string detail)
         {
             try
             {

@@ -167,10 +167,10 @@ public static class CloudExporter {
                 if (!needsLinked && !needsShared) {
                     status(TextTable.TextEntry528());
                     CurrentStatus.CloudStatus = TextTable.TextEntry529();
-                    ApiClient.PostAccountRequest(configuration, TextTable.TextEntry530(), TextTable.TextEntry4());
+                    ApiClient.PostAccountEvent(configuration, TextTable.TextEntry530(), TextTable.TextEntry4());
                     return false;
                 }
-                ApiClient.PostAccountRequest(configuration, TextTable.TextEntry531(), TextTable.TextEntry4());
+                ApiClient.PostAccountEvent(configuration, TextTable.TextEntry531(), TextTable.TextEntry4());
                 List<string> sourceErrorDetails = new List<string>();
                 string lastCategorizedError = TextTable.TextEntry4();
                 if (!needsLinked) {
@@ -200,7 +200,7 @@ public static class CloudExporter {
                 }
                 if (sourceErrorDetails.Count > 0) {
                     CurrentStatus.CloudStatus = TextTable.TextEntry542() + string.Join(TextTable.TextEntry543(), sourceErrorDetails.ToArray());
-                    ApiClient.PostAccountRequest(configuration, TextTable.TextEntry544(), lastCategorizedError);
+                    ApiClient.PostAccountEvent(configuration, TextTable.TextEntry544(), lastCategorizedError);
                     // Failures from both sources are collected before throwing, so the status and
                     // the account request carry every source's error.
                     throw new SyncFailedException(sourceErrorDetails.ToArray());

@@ -262,7 +262,7 @@ namespace App.Reporting
             {
                 try
                 {
-                    string installerPath = UpdateService.InstallUpdate(update);
+                    string installerPath = UpdateService.DownloadInstaller(update);
                     ProcessStartInfo startInfo = new ProcessStartInfo(installerPath);
                     startInfo.UseShellExecute = true;
                     startInfo.Verb = TextTable.TextEntry1424();
@@ -1024,7 +1024,7 @@ namespace App.Reporting
             Panel rail = new Panel();
             rail.Dock = DockStyle.Left;
             rail.Width = 180;
-            rail.BackColor = ControlFactory.BorderColor;
+            rail.BackColor = ControlFactory.DarkBackgroundColor;
             Controls.Add(rail);
             ControlFactory.CreateLabel(rail, TextTable.TextEntry385(), 24, 30, 160, 34, 21f, true, Color.White);
             string[] titles = { TextTable.TextEntry386(), TextTable.TextEntry387(), TextTable.TextEntry388(), TextTable.TextEntry389() };
@@ -1046,7 +1046,7 @@ namespace App.Reporting
             Panel sidebarFooter = new Panel();
             sidebarFooter.Dock = DockStyle.Bottom;
             sidebarFooter.Height = 40;
-            sidebarFooter.BackColor = ControlFactory.BorderColor;
+            sidebarFooter.BackColor = ControlFactory.DarkBackgroundColor;
             rail.Controls.Add(sidebarFooter);
             ControlFactory.CreateLabel(sidebarFooter, TextTable.TextEntry392() + AppVersionInfo.VersionText, 26, 8, 158, 24, 8f, false, Color.FromArgb(180, 185, 205));
 
@@ -1370,7 +1370,7 @@ namespace App.Reporting
             logOutput.ReadOnly = true;
             logOutput.ScrollBars = ScrollBars.Vertical;
             logOutput.BorderStyle = BorderStyle.None;
-            logOutput.BackColor = ControlFactory.BorderColor;
+            logOutput.BackColor = ControlFactory.DarkBackgroundColor;
             logOutput.ForeColor = Color.FromArgb(229, 218, 245);
             logOutput.Font = new Font(TextTable.TextEntry446(), 9f);
             logOutput.Location = new Point(24, 300);

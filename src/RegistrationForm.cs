@@ -53,7 +53,7 @@ namespace App.Reporting
                 }
             }
 
-            var panel = new Panel { Dock = DockStyle.Left, Width = 256, BackColor = ControlFactory.BorderColor };
+            var panel = new Panel { Dock = DockStyle.Left, Width = 256, BackColor = ControlFactory.DarkBackgroundColor };
             Controls.Add(panel);
             ControlFactory.CreateLabel(panel, TextTable.TextEntry385(), 28, 34, 200, 34, 19f, true, Color.White);
             ControlFactory.CreateLabel(panel, TextTable.TextEntry1370(), 30, 72, 200, 24, 8f, true, Color.FromArgb(190, 170, 219));

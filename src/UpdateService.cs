@@ -34,7 +34,7 @@ namespace App.Reporting
         }
 
         /// <summary>Downloads the installer of the release and returns its path.</summary>
-        public static string InstallUpdate(UpdateInfo update)
+        public static string DownloadInstaller(UpdateInfo update)
         {
             AgentConfig config = AgentConfig.Load();
             byte[] installer;

@@ -356,10 +356,10 @@ namespace App.Reporting.Tests
                 Assert.Equal("99.1", update.Version);
                 Assert.Equal(5, update.Bytes);
                 cloud.Reply("releases/download", 200, "MZ123");
-                Assert.Equal("MZ123", File.ReadAllText(UpdateService.InstallUpdate(update)));
+                Assert.Equal("MZ123", File.ReadAllText(UpdateService.DownloadInstaller(update)));
                 Assert.Equal("{\"version\":\"99.1\"}", Body(Assert.Single(cloud.Requests("releases/download"))));
                 cloud.Reply("releases/download", 200, "MZ1234");
-                Assert.Throws<InvalidDataException>(() => UpdateService.InstallUpdate(update));
+                Assert.Throws<InvalidDataException>(() => UpdateService.DownloadInstaller(update));
             }
         }
 
